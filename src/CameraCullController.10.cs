@@ -286,7 +286,7 @@ namespace CameraCull
         {
             return GetConfiguredCameraDistance(
                 IsLocalPlayerOnBoat(),
-                smooth: true);
+                applyAdvancedLimit: true);
         }
 
         private bool IsLocalPlayerOnBoat()

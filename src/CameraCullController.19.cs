@@ -395,6 +395,11 @@ namespace CameraCull
         /// </summary>
         private sealed class CameraRuntimeOptions
         {
+            /// <summary>
+            /// No snapshot yet. The field initialisers below read bound config entries, which do
+            /// not exist before Awake, so the first RuntimeOptions read builds the real options.
+            /// </summary>
+            internal static readonly CameraRuntimeOptions Defaults = null;
             internal readonly int Revision = Plugin.RuntimeSettingsRevision;
             /// <summary>
             /// Clamped to 0.05–2 and falling back to 0.6 when the config entry is null. For

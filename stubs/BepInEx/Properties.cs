@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("CameraCull.Example")]
+[assembly: InternalsVisibleTo("CameraCull.Tests")]
