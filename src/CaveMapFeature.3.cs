@@ -12,7 +12,7 @@ internal sealed partial class CaveMapFeature
     /// </summary>
     private static Text ConfigureText(Text text, int fontSize, TextAnchor alignment, Color color)
     {
-        text.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
+        text.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
         text.fontSize = fontSize;
         text.alignment = alignment;
         text.color = color;

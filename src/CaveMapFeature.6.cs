@@ -169,7 +169,7 @@ namespace CameraCull
                 lastSmallZoomReadFrame = Time.frameCount;
                 try
                 {
-                    object rawZoom = minimapSmallZoomProperty?.GetValue(minimapInstance, null);
+                    object rawZoom = minimapSmallZoomField?.GetValue(minimapInstance);
                     if (rawZoom is float)
                     {
                         float cachedZoom = (float)rawZoom;

@@ -69,7 +69,7 @@ namespace CameraCull
         private RawImage minimapSmallImage;
         private RawImage minimapLargeImage;
         private GameObject minimapLargeRoot;
-        private PropertyInfo minimapSmallZoomProperty;
+        private FieldInfo minimapSmallZoomField;
         private RawImage hiddenSmallMapImage;
         private bool hiddenSmallMapImageOriginalEnabled;
         private bool hiddenSmallMapImageStateCaptured;

@@ -9,6 +9,12 @@ internal static partial class NativeConstructionMeshData
         new("side",930,518,new UnityEngine.Vector3(1.69045417f,23.16103328f,12.70160001f),new UnityEngine.Vector3(10.50000000f,44.62743038f,25.84565119f),SourceC())
     ];
 
+    // The game's own geometry can't be shipped here: each source is a blank payload (zeroed
+    // vertices, empty index lists) carrying only the counts stated above.
+    private static string SourceA() => "H4sIAAAAAAAC/+3DQQ0AAAgEoLOD/TMaQUv4g42ppC8AAAAAAADwZwH2e+k3mBsAAA==";
+    private static string SourceB() => "H4sIAAAAAAAC/+3BMQEAAAgDoBWwgL9l7B/IDP5AdbITAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAeDsjIutBzM0BAA==";
+    private static string SourceC() => "H4sIAAAAAAAC/+3BQQ0AAAgEoJtu9s9gUkv4BLaTqQAAAAAAAAAAAAAAAACPDp0h5IW4MwAA";
+
     /// <summary>
     /// Builds a readable copy only when the mesh matches a stored entry by name, vertex and submesh
     /// counts, and bounds; otherwise it returns false with a null copy.

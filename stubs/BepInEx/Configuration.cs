@@ -158,6 +158,7 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public ICollection<ConfigDefinition> Keys => entries.Keys;
+        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
