@@ -451,9 +451,9 @@ namespace CameraCull
                 return;
             }
 
-            // m_fov is an instance field and is looked up with static-only flags, so it can
-            // resolve to null. In that case recovery stops after resetting the zoom state.
-            gameCameraFovField = gameCameraType.GetField("m_fov", StaticMembers);
+            // m_fov is the game camera's instance field. If it is not found, recovery stops after
+            // resetting the zoom state.
+            gameCameraFovField = gameCameraType.GetField("m_fov", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             gameCameraInstanceGetter = gameCameraType.GetMethod("get_instance", StaticMembers, null, Type.EmptyTypes, null);
         }
 

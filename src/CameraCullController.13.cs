@@ -1105,6 +1105,7 @@ internal sealed partial class CameraCullController : MonoBehaviour
         originalShadowCastingMode.Clear();
         vegetationRenderers = new Renderer[0];
         housePillarRenderers = new Renderer[0];
+        renderersDiscovered = false;
         // These caches are keyed by renderer, collider or mesh, and their classifications would be
         // stale after a reset.
         vegetationClassification.Clear();

@@ -208,6 +208,11 @@ namespace CameraCull
                     return;
                 }
 
+                if (scanRoutine == null && !renderersDiscovered && Plugin.CameraCullEnabled)
+                {
+                    renderersDiscovered = true;
+                    scanRoutine = StartCoroutine(DiscoverRenderers());
+                }
                 UpdateMovementLeavesOnly(player, camera);
                 SyncVisualModeState();
                 UpdateCameraOcclusionVolumesTimed(camera, player);

@@ -61,6 +61,11 @@ namespace CameraCull
         /// when that happens.
         /// </summary>
         private Coroutine scanRoutine;
+        /// <summary>
+        /// Set when a renderer scan starts; ResetWorldState clears it, so the next frame with a
+        /// player and camera scans again.
+        /// </summary>
+        private bool renderersDiscovered;
 
         // World cells are fixed at 16 m on X and Z.
         private const float VegetationGridCellSize = 16f;

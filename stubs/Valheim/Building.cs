@@ -26,7 +26,7 @@ public class ObjectDB : MonoBehaviour
         if (m_instance == this) m_instance = null;
     }
 
-    public void UpdateRegisters()
+    private void UpdateRegisters()
     {
         m_itemByHash.Clear();
         foreach (GameObject item in m_items)
@@ -86,11 +86,6 @@ public class Piece : MonoBehaviour
         if (m_nview && m_nview.GetZDO() != null) m_nview.GetZDO().Set("creator", uid);
     }
 
-    public long GetCreator()
-    {
-        return m_creator;
-    }
-
     public bool IsPlacedByPlayer()
     {
         return m_creator != 0L;
@@ -123,11 +118,6 @@ public class WearNTear : MonoBehaviour
     {
         m_healthPercentage = Mathf.Clamp01(m_healthPercentage - hit.m_damage / Mathf.Max(1f, m_health));
         UpdateVisual();
-    }
-
-    public float GetHealthPercentage()
-    {
-        return m_healthPercentage;
     }
 
     private void UpdateVisual()
@@ -191,18 +181,12 @@ public class Container : MonoBehaviour
 {
     public GameObject m_open;
     public GameObject m_closed;
-    private readonly Inventory m_inventory = new Inventory();
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
         SetOpen(!(m_open && m_open.activeSelf));
         return true;
-    }
-
-    public Inventory GetInventory()
-    {
-        return m_inventory;
     }
 
     private void SetOpen(bool open)
@@ -221,11 +205,4 @@ public class Ship : MonoBehaviour
 public class TreeBase : MonoBehaviour
 {
     public float m_health = 100f;
-    public GameObject m_trunk;
-
-    public void Damage(HitData hit)
-    {
-        m_health -= hit.m_damage;
-        if (m_health <= 0f) Destroy(gameObject);
-    }
 }

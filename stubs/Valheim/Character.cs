@@ -207,11 +207,6 @@ public class Character : MonoBehaviour
         return m_swimming;
     }
 
-    public bool IsOnGround()
-    {
-        return m_onGround;
-    }
-
     public virtual Ship GetStandingOnShip()
     {
         return m_groundCollider ? m_groundCollider.GetComponentInParent<Ship>() : null;

@@ -272,11 +272,6 @@ public class Minimap : MonoBehaviour
         if (m_deathPin == pin) m_deathPin = null;
     }
 
-    public List<PinData> GetPins()
-    {
-        return m_pins;
-    }
-
     public void ShowPing(Vector3 position, string name)
     {
         m_pingPins.Add(new PinData { m_pos = position, m_type = PinType.Ping, m_name = name, m_icon = m_pingIcon ? m_pingIcon : GetSprite(PinType.Ping), m_ttl = m_pingDuration });

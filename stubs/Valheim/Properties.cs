@@ -1,4 +1,4 @@
-// Stand-in for the game (assembly_valheim): lets the example and the tests reach the helpers the
+// Stand-in for the game (assembly_valheim): lets the example and the tests reach the members the
 // game keeps internal.
 using System.Runtime.CompilerServices;
 
