@@ -36,6 +36,7 @@ namespace CameraCull.Example
         public string ConfigDir { get; private set; }
         public string ConfigFile => Path.Combine(ConfigDir, PluginGuid + ".cfg");
         public IReadOnlyList<string> Log => log;
+        internal int LogPrinted { get; set; }
 
         /// <summary>Loads the plug-in with CONFIG_DIR as BepInEx's config folder, then builds the world.</summary>
         public static Host Load(string configDir, TextWriter output = null, bool buildWorld = true)
