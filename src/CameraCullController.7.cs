@@ -574,7 +574,7 @@ namespace CameraCull
             // With the advanced ceiling, contact clamping replaces the distance clamp.
             if (advancedCeilingActive)
             {
-                camera.transform.position = ClampAdvancedCameraContactPosition(camera.transform.position);
+                SetFinalThirdPersonCameraPosition(camera, ClampAdvancedCameraContactPosition(camera.transform.position), playerCenter);
                 return;
             }
             float actualDistance = offset.magnitude;

@@ -901,6 +901,13 @@ namespace CameraCull
             // The outdoor contact distance is reset while the advanced ceiling is active.
             if (advancedTransition)
                 outdoorCylinderContactDistance.Reset();
+            // Corner clearance measures against the orbit ApplyAdvancedCamera requested this
+            // frame, the position it left when cylinder collision is on.
+            if (advancedCameraRequestedOrbitFrame == Time.frameCount &&
+                advancedCameraRequestedOrbitInstance == gameCameraInstance)
+                EnforceAdvancedCameraEdgeClearance(gameCameraInstance,
+                    vanillaSafeCameraPosition, advancedCameraRequestedOrbitPosition,
+                    ref cameraPosition);
 
             // Store the final position for the next frame.
             cameraPositionSmoothingInstance = gameCameraInstance;

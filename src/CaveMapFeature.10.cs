@@ -21,6 +21,7 @@ namespace CameraCull
         private const float DoorOpeningProbe = 2.5f;
         private const float SurveyViewRadius = 14f;
         private const float SurveyEyeHeight = 1.5f;
+        private const float SurveyHeadroom = 1.2f;
         private const int SurveyCellsPerTick = 32;
         private const int RestoredPlansPerTick = 6;
         private const float SurveyPublishDelay = 0.5f;
@@ -33,6 +34,7 @@ namespace CameraCull
         private readonly List<CaveConnectionPoint> connectionPoints = new List<CaveConnectionPoint>(64);
         private readonly HashSet<Component> discoveredPortals = new HashSet<Component>();
         private readonly RaycastHit[] surveyHits = new RaycastHit[16];
+        private readonly RaycastHit[] headroomHits = new RaycastHit[4];
         private CaveRoomShape surveyRoom;
 
         /// <summary>
@@ -72,8 +74,8 @@ namespace CameraCull
         }
 
         /// <summary>
-        /// Keys caveMaps and the save file, so it must come out the same in every session: the
-        /// location's name without "(Clone)", its position to a tenth and its yaw to 5 degrees.
+        /// Keys caveMaps and the save file, so it must come out the same every time the game runs:
+        /// the location's name without "(Clone)", its position to a tenth and its yaw to 5 degrees.
         /// </summary>
         private static string BuildCaveKey(Component location)
         {
@@ -313,8 +315,8 @@ namespace CameraCull
 
         /// <summary>
         /// Builds the doorways and each room's connection heights from the rooms' RoomConnections.
-        /// Connections of two rooms that meet at one spot with the same type form a door; any other
-        /// connection is a door with no second room. Connection heights are the floor levels where
+        /// Connections of two rooms that meet at one spot with the same type form a door. Connection
+        /// heights, from every connection, are the floor levels where
         /// a room meets others; their lowest and highest are its landings. Everything is rebuilt,
         /// because this reruns whenever the dungeon's rooms change.
         /// </summary>
@@ -365,8 +367,10 @@ namespace CameraCull
                         break;
                     }
                 }
-                if (match >= 0) paired[match] = true;
-                map.Doors.Add(BuildDoor(first, match >= 0 ? connectionPoints[match].Room : null, match >= 0 ? connectionPoints[match].Position : first.Position));
+                // A connection with no partner opens onto nothing the map knows, so it is no door.
+                if (match < 0) continue;
+                paired[match] = true;
+                map.Doors.Add(BuildDoor(first, connectionPoints[match]));
             }
             connectionPoints.Clear();
         }
@@ -398,16 +402,16 @@ namespace CameraCull
             return roomTransform.GetComponentsInChildren(roomConnectionType, true);
         }
 
-        private CaveDoorShape BuildDoor(CaveConnectionPoint connection, CaveRoomShape other, Vector3 otherPosition)
+        private CaveDoorShape BuildDoor(CaveConnectionPoint connection, CaveConnectionPoint other)
         {
-            Vector3 position = (connection.Position + otherPosition) * 0.5f;
+            Vector3 position = (connection.Position + other.Position) * 0.5f;
             Vector3 forward = new Vector3(connection.Forward.x, 0f, connection.Forward.z);
             if (forward.sqrMagnitude < 0.0001f) forward = Vector3.forward;
             forward.Normalize();
             return new CaveDoorShape
             {
                 RoomA = connection.Room.Id,
-                RoomB = other?.Id,
+                RoomB = other.Room.Id,
                 Position = position,
                 Axis = connection.Axis,
                 PassageStart = position - forward * DoorPassageHalfLength,
@@ -527,7 +531,7 @@ namespace CameraCull
             int count = survey.Heights.Length;
             for (int step = 0; step < Math.Min(count, SurveyCellsPerTick); step++)
             {
-                if (System.Diagnostics.Stopwatch.GetTimestamp() - started >= budget) break;
+                if (step > 0 && System.Diagnostics.Stopwatch.GetTimestamp() - started >= budget) break;
                 int cell = survey.Cursor;
                 survey.Cursor = (cell + 1) % count;
                 if (float.IsNaN(survey.Heights[cell]))
@@ -560,26 +564,53 @@ namespace CameraCull
 
         /// <summary>
         /// Casts down through the cell from the top of the room box to a little below its bottom.
-        /// The highest walkable hit (normal y at least 0.55) on this room's own geometry, or on
-        /// geometry of no room, is the floor; moving bodies and the player are ignored. With no
-        /// such hit the cell holds no floor.
+        /// The floor is the highest walkable hit (normal y at least 0.55), on this room's own
+        /// geometry or geometry of no room, with SurveyHeadroom free above it, so the top of a wall
+        /// under the ceiling does not count. Moving bodies and the player are ignored. With no such
+        /// hit the cell holds no floor.
         /// </summary>
         private void MeasureSurveyCell(Transform player, CaveMapData map, CaveRoomShape room, CaveVisibilitySurvey survey, int cell)
         {
             Vector3 local = CaveFloorGrid.CellCenter(room.Size, cell);
             Vector3 origin = room.Center + room.Rotation * new Vector3(local.x, room.Size.y * 0.5f, local.z);
             int hitCount = Physics.RaycastNonAlloc(origin, Vector3.down, surveyHits, room.Size.y + RoomHeightTolerance, IgnoreRaycastMask, QueryTriggerInteraction.Ignore);
-            float best = float.PositiveInfinity;
+            float below = float.PositiveInfinity;
+            survey.Heights[cell] = float.PositiveInfinity;
+            while (true)
+            {
+                int pick = -1;
+                for (int i = 0; i < hitCount; i++)
+                {
+                    RaycastHit hit = surveyHits[i];
+                    if (hit.point.y >= below || (pick >= 0 && hit.point.y <= surveyHits[pick].point.y)) continue;
+                    if (!hit.collider || hit.normal.y < 0.55f || IsMovingOrPlayer(hit.collider, player)) continue;
+                    CaveRoomShape owner = OwningRoom(map, hit.collider.transform);
+                    if (owner == null || owner == room) pick = i;
+                }
+                if (pick < 0) return;
+                Vector3 point = surveyHits[pick].point;
+                if (HasHeadroom(player, point))
+                {
+                    survey.Heights[cell] = point.y - room.Center.y;
+                    return;
+                }
+                below = point.y;
+            }
+        }
+
+        private bool HasHeadroom(Transform player, Vector3 point)
+        {
+            int hitCount = Physics.RaycastNonAlloc(point + Vector3.up * 0.05f, Vector3.up, headroomHits, SurveyHeadroom, IgnoreRaycastMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hitCount; i++)
             {
-                RaycastHit hit = surveyHits[i];
-                if (!hit.collider || hit.normal.y < 0.55f || hit.collider.attachedRigidbody || hit.collider.transform.IsChildOf(player)) continue;
-                CaveRoomShape owner = OwningRoom(map, hit.collider.transform);
-                if (owner != null && owner != room) continue;
-                float height = hit.point.y - room.Center.y;
-                if (float.IsPositiveInfinity(best) || height > best) best = height;
+                if (headroomHits[i].collider && !IsMovingOrPlayer(headroomHits[i].collider, player)) return false;
             }
-            survey.Heights[cell] = best;
+            return true;
+        }
+
+        private static bool IsMovingOrPlayer(Collider collider, Transform player)
+        {
+            return collider.attachedRigidbody || collider.transform.IsChildOf(player);
         }
 
         /// <summary>
@@ -596,8 +627,7 @@ namespace CameraCull
             int hitCount = Physics.RaycastNonAlloc(eye, delta / distance, surveyHits, distance - 0.1f, IgnoreRaycastMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hitCount; i++)
             {
-                Collider collider = surveyHits[i].collider;
-                if (collider && !collider.attachedRigidbody && !collider.transform.IsChildOf(player)) return false;
+                if (surveyHits[i].collider && !IsMovingOrPlayer(surveyHits[i].collider, player)) return false;
             }
             return true;
         }

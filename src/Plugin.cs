@@ -266,7 +266,10 @@ namespace CameraCull
 
         internal static bool CameraCollisionEnabled
         {
-            get { return false; }
+            get
+            {
+                return ModEnabled && !IsHammerSuppressionActive(DisableCameraCollisionWhileBuildingHammerEquipped);
+            }
         }
 
         /// <summary>

@@ -161,8 +161,8 @@ namespace UnityEngine
         public static Vector3 operator *(Quaternion rotation, Vector3 point)
         {
             Vector3 q = new Vector3(rotation.x, rotation.y, rotation.z);
-            Vector3 t = 2f * Vector3.Cross(q, point);
-            return point + rotation.w * t + Vector3.Cross(q, t);
+            Vector3 t = Vector3.Cross(q, point) * 2f;
+            return point + t * rotation.w + Vector3.Cross(q, t);
         }
     }
 

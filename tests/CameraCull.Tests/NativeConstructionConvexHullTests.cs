@@ -71,6 +71,19 @@ namespace CameraCull.Tests
         }
 
         [Fact]
+        public void DiagonalPlanesCutTheCorners()
+        {
+            // The corner planes lie on an octahedron's faces, so its hull stays at its six tips
+            // (each split into a tiny facet by the outward padding) instead of a box's corners.
+            var tips = new[] { Vector3.UnitX, -Vector3.UnitX, Vector3.UnitY, -Vector3.UnitY, Vector3.UnitZ, -Vector3.UnitZ };
+            Assert.True(NativeConstructionConvexHull.TryBuild(tips, out Vector3[] vertices, out _));
+            foreach (Vector3 vertex in vertices)
+                Assert.Contains(tips, tip => Vector3.Distance(tip, vertex) < 0.001f);
+            foreach (Vector3 tip in tips)
+                Assert.Contains(vertices, vertex => Vector3.Distance(tip, vertex) < 0.001f);
+        }
+
+        [Fact]
         public void FlatFewOrNonFinitePointsAreRefused()
         {
             Assert.False(NativeConstructionConvexHull.TryBuild(new[] { Vector3.Zero, Vector3.UnitX, Vector3.UnitY }, out Vector3[] vertices, out int[] triangles));

@@ -82,7 +82,8 @@ namespace CameraCull.Tests
             MeshFilter filter = pole.GetComponentInChildren<MeshFilter>();
             filter.sharedMesh = NativeConstructionPieces.Prism("wood_pole_log", 8, 0.16f, 0f, 2f);
             Assert.False(NativeConstructionManifest.Matches(pole));
-            filter.sharedMesh = NativeConstructionPieces.Prism("wood_pole_log", 10, 0.15f, 0f, 2f);
+            // Twelve sides keep the same bounds with more vertices.
+            filter.sharedMesh = NativeConstructionPieces.Prism("wood_pole_log", 12, 0.15f, 0f, 2f);
             Assert.False(NativeConstructionManifest.Matches(pole));
             filter.sharedMesh = NativeConstructionPieces.Prism("wood_pole_log", 8, 0.15f, 0f, 2f);
             Assert.True(NativeConstructionManifest.Matches(pole));
@@ -106,8 +107,11 @@ namespace CameraCull.Tests
         }
 
         [Fact]
-        public void ExtraPartFails()
+        public void ExtraOrRenamedPartFails()
         {
+            GameObject stair = Build("wood_stair");
+            stair.transform.Find("collider").name = "ramp";
+            Assert.False(NativeConstructionManifest.Matches(stair));
             GameObject wall = Build("woodwall");
             wall.AddComponent<BoxCollider>();
             Assert.False(NativeConstructionManifest.Matches(wall));
