@@ -31,10 +31,11 @@ namespace CameraCull.Example
                     .GetField("firstPersonDistanceApplied", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(controller);
                 text.AppendLine("camera " + V(camera.transform.position) + " looking " + V(camera.transform.forward)
                     + " fov " + F(camera.fieldOfView) + " near " + F(camera.nearClipPlane)
-                    + " distance " + F(GameCamera.instance ? GameCamera.instance.m_distance : 0f)
+                    + " distance " + F(GameCamera.instance ? (float)typeof(GameCamera).GetField("m_distance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameCamera.instance) : 0f)
                     + (firstPerson ? " first person" : " third person"));
             }
             text.AppendLine("ambient " + C(RenderSettings.ambientLight) + " fog " + C(RenderSettings.fogColor)
+                + " sun fog " + C(Shader.GetGlobalColor(Shader.PropertyToID("_SunFogColor")))
                 + (EnvMan.instance && EnvMan.instance.m_dirLight ? " sun " + F(EnvMan.instance.m_dirLight.intensity) : ""));
 
             foreach (Renderer renderer in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None).OrderBy(r => Path(r.transform), StringComparer.Ordinal))
@@ -44,7 +45,7 @@ namespace CameraCull.Example
                 if (renderer.forceRenderingOff) state.Add("hidden");
                 if (renderer.shadowCastingMode == ShadowCastingMode.ShadowsOnly) state.Add("shadows only");
                 if (host.World != null && host.World.IsTrimmed(renderer)) state.Add("trimmed");
-                if (state.Count > 0) text.AppendLine("renderer " + Path(renderer.transform) + ": " + string.Join(", ", state));
+                if (state.Count > 0) text.AppendLine("renderer " + Path(renderer.transform) + " at " + V(renderer.transform.position) + ": " + string.Join(", ", state));
             }
 
             foreach (Graphic graphic in UnityEngine.Object.FindObjectsByType<Graphic>(FindObjectsSortMode.None).Where(g => g.Shown).OrderBy(g => Path(g.transform), StringComparer.Ordinal))
@@ -52,7 +53,8 @@ namespace CameraCull.Example
                 RectTransform rect = graphic.rectTransform;
                 string what = graphic is Text label ? "text \"" + label.text.Replace("\n", " / ") + "\"" : graphic.GetType().Name;
                 text.AppendLine("ui " + Path(graphic.transform) + ": " + what + " at (" + F(rect.position.x) + ", " + F(rect.position.y)
-                    + ") size " + F(rect.rect.width) + "x" + F(rect.rect.height) + " " + C(graphic.color) + " " + graphic.Vertices.Count + " vertices");
+                    + ") size " + F(rect.rect.width) + "x" + F(rect.rect.height) + (rect.eulerAngles.z != 0f ? " turned " + F(Mathf.DeltaAngle(0f, rect.eulerAngles.z)) : "")
+                    + " " + C(graphic.color) + " " + graphic.Vertices.Count + " vertices");
             }
             foreach (GUI.Drawing drawing in GUI.Drawn)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace CameraCull.Example
 {
@@ -7,6 +8,7 @@ namespace CameraCull.Example
     /// Does BepInEx's part and the game's part: loads the plug-in, builds a small world, then runs
     /// the script one command a line and prints what a player would see.
     /// Usage: dotnet run --project example -- SCRIPT [CONFIG_DIR]
+    /// A script line "plugins NAME..." (or "plugins all") loads other plug-ins' stand-ins beside it.
     /// </summary>
     public static class Program
     {
@@ -20,9 +22,13 @@ namespace CameraCull.Example
             string configDir = args.Length > 1
                 ? args[1]
                 : Path.Combine(Path.GetTempPath(), "cameracull-" + Guid.NewGuid().ToString("N"));
-            using (var host = Host.Load(configDir, Console.Out))
+            string[] script = File.ReadAllLines(args[0]);
+            // "plugins NAME..." lines name the other plug-ins loaded beside it (or "all").
+            string[] plugins = script.Select(line => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+                .Where(words => words.Length > 1 && words[0] == "plugins").SelectMany(words => words.Skip(1)).ToArray();
+            using (var host = Host.Load(configDir, Console.Out, true, plugins))
             {
-                foreach (string line in File.ReadAllLines(args[0]))
+                foreach (string line in script)
                 {
                     host.Run(line);
                 }

@@ -733,9 +733,7 @@ namespace CameraCull
             bool day = ReadEnvironmentFlag(environmentIsDayMethod);
             bool fog = RenderSettings.fog;
             bool denseFog = fog && RenderSettings.fogDensity >= 0.002f;
-            // denseFog implies fog, so any active fog is enough to count as dark surroundings.
-            bool darkSurroundings = fog
-                || alwaysDark
+            bool darkSurroundings = alwaysDark
                 || denseFog
                 || ContainsAny(environmentName, darkEnvironmentTokens);
 

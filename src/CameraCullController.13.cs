@@ -848,9 +848,11 @@ internal sealed partial class CameraCullController : MonoBehaviour
         {
             return;
         }
+        // The name carries the prefix IsTransientRenderer looks for, so the proxy is never taken
+        // for a leaf renderer of the tree and trimmed itself.
         var proxy = new GameObject(
             sourceRenderer.gameObject.name +
-                " (Immersive Camera Enhanced Leaf Shadows)"
+                " (ImmersiveCameraEnhanced Leaf Shadows)"
         );
         // HideAndDontSave keeps the proxy out of the hierarchy and out of saved scenes. It must be
         // destroyed explicitly.

@@ -16,15 +16,16 @@ namespace CameraCull
         private void DrawCrosshairArms(Vector2 center, float size, float gap, float thickness)
         {
             EnsureCrosshairPixelTexture();
-            // Each bar runs from size/2 out from the center to gap from the center. With size 20,
-            // gap 4 and thickness 2, each arm is 6 long: the left one spans center.x-10 to
-            // center.x-4. When gap reaches size/2 the length is 0 and DrawCrosshairRect drops the
-            // bar.
+            // Each bar spans the distances gap and size/2 from the center, the nearer one first.
+            // With size 20, gap 4 and thickness 2, each arm is 6 long: the left one spans
+            // center.x-10 to center.x-4. A gap past size/2 puts the bar between size/2 and gap, as
+            // the viewport margin counts it.
+            float inner = Mathf.Min(gap, size * 0.5f);
             float arm = Mathf.Max(gap, size * 0.5f);
-            DrawCrosshairRect(center.x - size * 0.5f, center.y - thickness * 0.5f, Mathf.Max(0f, arm - gap), thickness);
-            DrawCrosshairRect(center.x + gap, center.y - thickness * 0.5f, Mathf.Max(0f, arm - gap), thickness);
-            DrawCrosshairRect(center.x - thickness * 0.5f, center.y - size * 0.5f, thickness, Mathf.Max(0f, arm - gap));
-            DrawCrosshairRect(center.x - thickness * 0.5f, center.y + gap, thickness, Mathf.Max(0f, arm - gap));
+            DrawCrosshairRect(center.x - arm, center.y - thickness * 0.5f, arm - inner, thickness);
+            DrawCrosshairRect(center.x + inner, center.y - thickness * 0.5f, arm - inner, thickness);
+            DrawCrosshairRect(center.x - thickness * 0.5f, center.y - arm, thickness, arm - inner);
+            DrawCrosshairRect(center.x - thickness * 0.5f, center.y + inner, thickness, arm - inner);
         }
 
         private void DrawCrosshairRing(Vector2 center, float diameter, float thickness)
@@ -44,7 +45,7 @@ namespace CameraCull
 
         private void DrawCrosshairRect(float x, float y, float width, float height)
         {
-            // Zero or negative sizes come from arms collapsed by a large gap. They draw nothing.
+            // Zero sizes come from arms whose gap equals half their size. They draw nothing.
             if (width <= 0f || height <= 0f)
             {
                 return;

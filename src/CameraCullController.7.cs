@@ -184,8 +184,10 @@ namespace CameraCull
             float speed = Plugin.CameraDistanceSmoothSpeed != null ? Mathf.Clamp(Plugin.CameraDistanceSmoothSpeed.Value, 1f, 40f) : 12f;
             // Frame-rate independent exponential blend using unscaled time. Example: speed 12 at
             // 1/60 s gives 1 - e^-0.2 ≈ 0.18 of the remaining gap per frame. The 0.0001 floor
-            // keeps the blend above zero.
-            float blend = 1f - Mathf.Exp(-speed * Mathf.Max(0.0001f, Time.unscaledDeltaTime));
+            // keeps the blend above zero. This runs from several camera hooks each frame, so only
+            // the first call of a frame advances the blend.
+            float blend = cameraDistanceSmoothFrame == Time.frameCount ? 0f : 1f - Mathf.Exp(-speed * Mathf.Max(0.0001f, Time.unscaledDeltaTime));
+            cameraDistanceSmoothFrame = Time.frameCount;
             cameraDistanceSmoothed = Mathf.Lerp(cameraDistanceSmoothed, cameraDistanceTarget, blend);
             // Snaps to the target to end the slow tail of the exponential.
             if (Mathf.Abs(cameraDistanceSmoothed - cameraDistanceTarget) < 0.001f) cameraDistanceSmoothed = cameraDistanceTarget;

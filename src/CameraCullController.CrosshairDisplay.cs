@@ -540,10 +540,10 @@ namespace CameraCull
             // 0.70710677 is 1/√2. Each side is centred a quarter of the size off the centre on
             // both axes.
             float diagonal = size * 0.70710677f;
-            DrawCrosshairRotatedLine(new Vector2(center.x - half * 0.5f, center.y - half * 0.5f), diagonal, thickness, 45f);
-            DrawCrosshairRotatedLine(new Vector2(center.x + half * 0.5f, center.y - half * 0.5f), diagonal, thickness, -45f);
-            DrawCrosshairRotatedLine(new Vector2(center.x - half * 0.5f, center.y + half * 0.5f), diagonal, thickness, -45f);
-            DrawCrosshairRotatedLine(new Vector2(center.x + half * 0.5f, center.y + half * 0.5f), diagonal, thickness, 45f);
+            DrawCrosshairRotatedLine(new Vector2(center.x - half * 0.5f, center.y - half * 0.5f), diagonal, thickness, -45f);
+            DrawCrosshairRotatedLine(new Vector2(center.x + half * 0.5f, center.y - half * 0.5f), diagonal, thickness, 45f);
+            DrawCrosshairRotatedLine(new Vector2(center.x - half * 0.5f, center.y + half * 0.5f), diagonal, thickness, 45f);
+            DrawCrosshairRotatedLine(new Vector2(center.x + half * 0.5f, center.y + half * 0.5f), diagonal, thickness, -45f);
             DrawCrosshairArms(center, size * 0.25f, size * 0.75f, thickness);
         }
 

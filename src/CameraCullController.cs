@@ -278,6 +278,7 @@ namespace CameraCull
         private float cameraDistanceSmoothed;
         private float cameraDistanceTarget;
         private bool cameraDistanceStateReady;
+        private int cameraDistanceSmoothFrame = -1;
         private bool freeLookActive;
         private bool freeLookReturning;
         private float freeLookCharacterYaw;

@@ -153,7 +153,7 @@ internal sealed partial class CaveMapFeature
         // spans are: mode button -167..-27, previous -23..9, floor label 15..127, next 133..165,
         // all inside ±180.
         fullMapModeButton = CreateButton(controls.transform, "Cave Map Mode", GetText("Cave map", "Mapa da caverna"), new Vector2(-97f, -21f), new Vector2(140f, 34f), ToggleFullMapMode);
-        fullMapModeLabel = fullMapModeButton.GetComponentInChildren<Text>();
+        fullMapModeLabel = fullMapModeButton.GetComponentInChildren<Text>(true);
         fullMapPreviousFloorButton = CreateButton(controls.transform, "Previous Cave Floor", "◀", new Vector2(-7f, -21f), new Vector2(32f, 34f), () => ChangeSelectedFloor(-1));
         var floorLabel = CreateText(controls.transform, "Cave Floor Indicator", GetText("Floor 0", "Andar 0"), new Vector2(71f, -21f), new Vector2(112f, 34f), 14, TextAnchor.MiddleCenter, Color.white);
         fullMapFloorLabel = floorLabel.GetComponent<Text>();

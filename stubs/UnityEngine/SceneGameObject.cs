@@ -123,7 +123,9 @@ namespace UnityEngine
             {
                 foreach (Component component in item.components.ToArray())
                 {
-                    if (component is MonoBehaviour behaviour && behaviour.awoken) behaviour.SendLifeCycle("OnDestroy");
+                    if (!(component is MonoBehaviour behaviour)) continue;
+                    behaviour.StopAllCoroutines();
+                    if (behaviour.awoken) behaviour.SendLifeCycle("OnDestroy");
                 }
             }
             transformRef.Detach();

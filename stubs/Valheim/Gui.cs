@@ -205,7 +205,7 @@ public class Minimap : MonoBehaviour
     private readonly Dictionary<PinType, Image> m_selectedIcons = new Dictionary<PinType, Image>();
     private PinData m_deathPin;
     private MapMode m_mode = MapMode.Small;
-    private float m_smallZoom = 0.1f;
+    private float m_smallZoom = 0.01f;
     private float m_largeZoom = 1f;
     private Vector3 m_mapOffset;
 

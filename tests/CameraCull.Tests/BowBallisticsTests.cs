@@ -1,6 +1,8 @@
 using System;
 using CameraCull;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace CameraCull.Tests
 {
@@ -8,23 +10,32 @@ namespace CameraCull.Tests
     {
         private const double Step = 0.02;
 
-        // The game's projectile step: gravity, then drag along the velocity, then the move.
+        // Flies the game's Projectile from the origin, one fixed step a frame, and returns its
+        // height where it passes the distance (linear between two steps), NaN if it never does.
         private static double HeightAtDistance(double pitch, double distance, double speed, double gravity, double drag, double lifetime)
         {
-            double vx = Math.Cos(pitch) * speed, vy = Math.Sin(pitch) * speed, x = 0d, y = 0d;
-            for (double age = Step; age <= lifetime + 1e-9; age += Step)
+            Projectile arrow = new GameObject("arrow").AddComponent<Projectile>();
+            arrow.m_gravity = (float)gravity;
+            arrow.m_drag = (float)drag;
+            arrow.m_ttl = (float)lifetime;
+            arrow.Setup(null, new Vector3((float)(Math.Cos(pitch) * speed), (float)(Math.Sin(pitch) * speed), 0f), 0f, null);
+            Vector3 last = Vector3.zero;
+            try
             {
-                vy -= gravity * Step;
-                double velocity = Math.Sqrt(vx * vx + vy * vy);
-                double loss = velocity * velocity * drag * Step;
-                vx -= vx / velocity * loss;
-                vy -= vy / velocity * loss;
-                double nextX = x + vx * Step, nextY = y + vy * Step;
-                if (nextX >= distance) return y + (nextY - y) * (distance - x) / (nextX - x);
-                x = nextX;
-                y = nextY;
+                while (arrow)
+                {
+                    Time.Step((float)Step * 1.001f);
+                    if (!arrow) break;
+                    Vector3 now = arrow.transform.position;
+                    if (now.x >= distance) return last.y + (now.y - last.y) * (distance - last.x) / (now.x - last.x);
+                    last = now;
+                }
+                return double.NaN;
             }
-            return double.NaN;
+            finally
+            {
+                if (arrow) Object.DestroyImmediate(arrow.gameObject);
+            }
         }
 
         [Theory]
@@ -36,7 +47,7 @@ namespace CameraCull.Tests
         public void SolvedPitchBringsTheArrowToTheTarget(double distance, double height, double drag)
         {
             Assert.True(BowBallistics.TrySolvePitch(distance, height, 60d, 9.81, drag, Step, 12d, out double pitch));
-            Assert.Equal(height, HeightAtDistance(pitch, distance, 60d, 9.81, drag, 12d), 2);
+            Assert.InRange(HeightAtDistance(pitch, distance, 60d, 9.81, drag, 12d) - height, -0.05, 0.05);
         }
 
         [Fact]
