@@ -64,6 +64,12 @@ namespace CameraCull.Example
             {
                 text.AppendLine(batch.ToString());
             }
+            foreach (LineRenderer line in UnityEngine.Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None).Where(l => l.enabled && l.positionCount > 1).OrderBy(l => Path(l.transform), StringComparer.Ordinal))
+            {
+                Vector3 start = line.GetPosition(0), end = line.GetPosition(line.positionCount - 1);
+                text.AppendLine("line " + Path(line.transform) + ": " + line.positionCount + " points from " + V(start) + " heading " + V((line.GetPosition(1) - start).normalized)
+                    + " to " + V(end) + ", " + F(new Vector2(end.x - start.x, end.z - start.z).magnitude) + " m away");
+            }
             if (host.World != null) host.World.Print(text);
 
             for (; host.LogPrinted < host.Log.Count; host.LogPrinted++)

@@ -124,49 +124,81 @@ namespace CameraCull.Example
             envObject.SetActive(true);
         }
 
+        /// <summary>The Hammer pieces whose colliders the plug-in fits (their rows: NativeConstructionManifest.Data.cs).</summary>
+        public static readonly string[] NativePieces = { "woodwall", "stone_wall_1x1", "wood_stair", "wood_door", "wood_pole_log", "fire_pit", "stone_pillar" };
+
+        /// <summary>One of NativePieces as the game's prefab is made: an inactive root with its look and colliders, without the game's components.</summary>
+        public static GameObject NativePiece(string name)
+        {
+            switch (name)
+            {
+                case "woodwall":
+                    return Bare("woodwall", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 0.2f)),
+                        nw => Visual(nw, Box("woodwall", new Vector3(-1f, 0f, -0.25f), new Vector3(1f, 2f, 0.25f)), "wood"));
+                case "stone_wall_1x1":
+                    return Bare("stone_wall_1x1", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.5f, 0f), new Vector3(0.9f, 0.9f, 0.9f)),
+                        nw => Visual(nw, Box("stone_wall_1x1", new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 1f, 0.5f)), "stone"));
+                case "wood_stair":
+                {
+                    GameObject stair = Bare("wood_stair", null, nw => Visual(nw, Boxes("wood_stair", Enumerable.Range(0, 4)
+                        .Select(k => (new Vector3(-1f, 0f, 0.5f * k - 1f), new Vector3(1f, 0.5f * k + 0.5f, 0.5f * k - 0.5f))).ToArray()), "wood"));
+                    GameObject stairCollider = Child("collider", stair, new Vector3(0f, 1f, 0f), Quaternion.Euler(-45f, 0f, 0f));
+                    stairCollider.AddComponent<BoxCollider>().Set(new Vector3(0f, -0.1f, 0f), new Vector3(2f, 0.4f, 2.6f));
+                    return stair;
+                }
+                case "wood_door":
+                {
+                    var frame = new[] { (new Vector3(-0.8f, 0f, -0.15f), new Vector3(-0.6f, 2.4f, 0.15f)), (new Vector3(0.6f, 0f, -0.15f), new Vector3(0.8f, 2.4f, 0.15f)), (new Vector3(-0.6f, 2.2f, -0.15f), new Vector3(0.6f, 2.4f, 0.15f)) };
+                    GameObject door = Bare("wood_door", null, nw =>
+                    {
+                        Visual(nw, Boxes("wood_door_frame", frame), "wood");
+                        nw.AddComponent<MeshCollider>().sharedMesh = Boxes("wood_door_frame_collider", frame.Select(b => (new Vector3(b.Item1.x, b.Item1.y, -0.1f), new Vector3(b.Item2.x, b.Item2.y, 0.1f))).ToArray());
+                    });
+                    GameObject leaf = Child("door", door, new Vector3(-0.6f, 0f, 0f));
+                    Visual(leaf, Box("wood_door_leaf", new Vector3(0f, 0f, -0.05f), new Vector3(1.2f, 2.2f, 0.05f)), "wood");
+                    leaf.AddComponent<BoxCollider>().Set(new Vector3(0.6f, 1.1f, 0f), new Vector3(1.2f, 2.2f, 0.06f));
+                    return door;
+                }
+                case "wood_pole_log":
+                    return Bare("wood_pole_log", root =>
+                    {
+                        CapsuleCollider pole = root.AddComponent<CapsuleCollider>();
+                        pole.center = new Vector3(0f, 1f, 0f);
+                        pole.radius = 0.1f;
+                        pole.height = 2f;
+                    }, nw => Visual(nw, Prism("wood_pole_log", 8, 0.15f, 0f, 2f), "wood"));
+                case "fire_pit":
+                {
+                    GameObject firePit = Bare("fire_pit", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.1f, 0f), new Vector3(1.6f, 0.2f, 1.6f)),
+                        nw => Visual(nw, Boxes("fire_pit", (new Vector3(-0.8f, 0f, -0.8f), new Vector3(0.8f, 0.25f, 0.8f)), (new Vector3(-0.25f, 0.45f, -0.25f), new Vector3(0.25f, 0.95f, 0.25f))), "stone"));
+                    Child("fire", firePit, new Vector3(0f, 0.7f, 0f)).AddComponent<SphereCollider>().radius = 0.3f;
+                    return firePit;
+                }
+                case "stone_pillar":
+                    return Bare("stone_pillar", null, nw =>
+                    {
+                        Visual(nw, Prism("stone_pillar", 36, 0.3f, 0f, 2f), "stone");
+                        MeshCollider collider = nw.AddComponent<MeshCollider>();
+                        collider.convex = true;
+                        collider.sharedMesh = Prism("stone_pillar_collider", 36, 0.25f, 0.05f, 1.95f);
+                    });
+                default:
+                    throw new ArgumentException("no native piece " + name);
+            }
+        }
+
         // Inactive roots, as the game's prefabs: build pieces, items, projectiles, rooms, player.
         private void BuildTemplates()
         {
-            Piece("woodwall", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 0.2f)),
-                nw => Visual(nw, Box("woodwall", new Vector3(-1f, 0f, -0.25f), new Vector3(1f, 2f, 0.25f)), "wood"));
-            Piece("stone_wall_1x1", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.5f, 0f), new Vector3(0.9f, 0.9f, 0.9f)),
-                nw => Visual(nw, Box("stone_wall_1x1", new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 1f, 0.5f)), "stone"));
-            GameObject stair = Piece("wood_stair", null, nw => Visual(nw, Boxes("wood_stair", Enumerable.Range(0, 4)
-                .Select(k => (new Vector3(-1f, 0f, 0.5f * k - 1f), new Vector3(1f, 0.5f * k + 0.5f, 0.5f * k - 0.5f))).ToArray()), "wood"));
-            GameObject stairCollider = Child("collider", stair, new Vector3(0f, 1f, 0f), Quaternion.Euler(-45f, 0f, 0f));
-            stairCollider.AddComponent<BoxCollider>().Set(new Vector3(0f, -0.1f, 0f), new Vector3(2f, 0.4f, 2.6f));
-            var frame = new[] { (new Vector3(-0.8f, 0f, -0.15f), new Vector3(-0.6f, 2.4f, 0.15f)), (new Vector3(0.6f, 0f, -0.15f), new Vector3(0.8f, 2.4f, 0.15f)), (new Vector3(-0.6f, 2.2f, -0.15f), new Vector3(0.6f, 2.4f, 0.15f)) };
-            GameObject door = Piece("wood_door", null, nw =>
+            foreach (string name in NativePieces)
             {
-                Visual(nw, Boxes("wood_door_frame", frame), "wood");
-                nw.AddComponent<MeshCollider>().sharedMesh = Boxes("wood_door_frame_collider", frame.Select(b => (new Vector3(b.Item1.x, b.Item1.y, -0.1f), new Vector3(b.Item2.x, b.Item2.y, 0.1f))).ToArray());
-            });
-            GameObject leaf = Child("door", door, new Vector3(-0.6f, 0f, 0f));
-            Visual(leaf, Box("wood_door_leaf", new Vector3(0f, 0f, -0.05f), new Vector3(1.2f, 2.2f, 0.05f)), "wood");
-            leaf.AddComponent<BoxCollider>().Set(new Vector3(0.6f, 1.1f, 0f), new Vector3(1.2f, 2.2f, 0.06f));
-            door.AddComponent<Door>();
-            Piece("wood_pole_log", root =>
-            {
-                CapsuleCollider pole = root.AddComponent<CapsuleCollider>();
-                pole.center = new Vector3(0f, 1f, 0f);
-                pole.radius = 0.1f;
-                pole.height = 2f;
-            }, nw => Visual(nw, Prism("wood_pole_log", 8, 0.15f, 0f, 2f), "wood"));
-            GameObject firePit = Piece("fire_pit", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.1f, 0f), new Vector3(1.6f, 0.2f, 1.6f)),
-                nw => Visual(nw, Boxes("fire_pit", (new Vector3(-0.8f, 0f, -0.8f), new Vector3(0.8f, 0.25f, 0.8f)), (new Vector3(-0.25f, 0.45f, -0.25f), new Vector3(0.25f, 0.95f, 0.25f))), "stone"));
-            Child("fire", firePit, new Vector3(0f, 0.7f, 0f)).AddComponent<SphereCollider>().radius = 0.3f;
-            Piece("stone_pillar", null, nw =>
-            {
-                Visual(nw, Prism("stone_pillar", 36, 0.3f, 0f, 2f), "stone");
-                MeshCollider collider = nw.AddComponent<MeshCollider>();
-                collider.convex = true;
-                collider.sharedMesh = Prism("stone_pillar_collider", 36, 0.25f, 0.05f, 1.95f);
-            });
+                GamePiece(templates[name] = NativePiece(name));
+            }
             // Floor and roof are not among the pieces the plug-in fits colliders for.
-            Piece("wood_floor", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.05f, 0f), new Vector3(6f, 0.1f, 6f)),
-                nw => Visual(nw, Box("wood_floor", new Vector3(-3f, 0f, -3f), new Vector3(3f, 0.1f, 3f)), "wood"));
-            Piece("wood_roof", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.1f, 0f), new Vector3(7f, 0.2f, 7f)),
-                nw => Visual(nw, Box("wood_roof", new Vector3(-3.5f, 0f, -3.5f), new Vector3(3.5f, 0.2f, 3.5f)), "wood_thatch"));
+            GamePiece(templates["wood_floor"] = Bare("wood_floor", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.05f, 0f), new Vector3(6f, 0.1f, 6f)),
+                nw => Visual(nw, Box("wood_floor", new Vector3(-3f, 0f, -3f), new Vector3(3f, 0.1f, 3f)), "wood")));
+            GamePiece(templates["wood_roof"] = Bare("wood_roof", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.1f, 0f), new Vector3(7f, 0.2f, 7f)),
+                nw => Visual(nw, Box("wood_roof", new Vector3(-3.5f, 0f, -3.5f), new Vector3(3.5f, 0.2f, 3.5f)), "wood_thatch")));
 
             GameObject arrow = Template("bow_projectile");
             arrow.AddComponent<Projectile>().m_gravity = 5f;
@@ -690,7 +722,8 @@ namespace CameraCull.Example
             foreach (Piece piece in Object.FindObjectsByType<Piece>(FindObjectsSortMode.InstanceID))
             {
                 string prefab = ZNetView.GetPrefabName(piece.name);
-                if (!templates.TryGetValue(prefab, out GameObject template)) continue;
+                // The hammer's placement ghost is not built.
+                if (!piece.IsPlacedByPlayer() || !templates.TryGetValue(prefab, out GameObject template)) continue;
                 Dictionary<string, string> given = Colliders(template), now = Colliders(piece.gameObject);
                 foreach (string key in given.Keys.Union(now.Keys).OrderBy(k => k, StringComparer.Ordinal))
                 {
@@ -741,17 +774,22 @@ namespace CameraCull.Example
             return template;
         }
 
-        // A Hammer piece: Piece, WearNTear with its "new" look, and ZNetView on the root.
-        private GameObject Piece(string name, Action<GameObject> rootColliders, Action<GameObject> look)
+        // A Hammer piece's inactive root: its "new" look first, then the root's colliders.
+        private static GameObject Bare(string name, Action<GameObject> rootColliders, Action<GameObject> look)
         {
-            GameObject root = Template(name);
-            GameObject nw = Child("new", root, Vector3.zero);
-            look(nw);
+            GameObject root = Inactive(name, null);
+            look(Child("new", root, Vector3.zero));
             rootColliders?.Invoke(root);
-            root.AddComponent<Piece>().m_name = "$piece_" + name;
-            root.AddComponent<WearNTear>().m_new = nw;
-            root.AddComponent<ZNetView>();
             return root;
+        }
+
+        // The game's part of a Hammer piece: Piece, WearNTear with its "new" look, ZNetView, and Door on the door.
+        private static void GamePiece(GameObject root)
+        {
+            root.AddComponent<Piece>().m_name = "$piece_" + root.name;
+            root.AddComponent<WearNTear>().m_new = root.transform.Find("new").gameObject;
+            root.AddComponent<ZNetView>();
+            if (root.name == "wood_door") root.AddComponent<Door>();
         }
 
         // A piece as the player built it.
@@ -868,7 +906,7 @@ namespace CameraCull.Example
         }
 
         // An upright n-sided prism of radius r from y0 to y1, closed at both ends.
-        private static Mesh Prism(string name, int n, float r, float y0, float y1)
+        public static Mesh Prism(string name, int n, float r, float y0, float y1)
         {
             var vertices = new Vector3[2 * n];
             var triangles = new List<int>();

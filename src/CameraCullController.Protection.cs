@@ -638,7 +638,9 @@ namespace CameraCull
                 return false;
             }
 
-            return cameraDistance <= minimumDistance + 0.05f && !cameraCylinderContactHistoryReady;
+            // The game's own minimum (first person unavailable, so no 0.5 override) is third person.
+            return firstPersonMinimumDistanceOverrideApplied
+                && cameraDistance <= minimumDistance + 0.05f && !cameraCylinderContactHistoryReady;
         }
 
         private Vector3 GetCameraCylinderCharacterTip(object gameCameraInstance, Vector3 eyePosition, Quaternion cameraRotation)

@@ -61,7 +61,6 @@ namespace CameraCull.Tests
             Assert.Empty(filter.sharedMesh.GetTriangles(1));
             Assert.Equal(given.GetTriangles(0), filter.sharedMesh.GetTriangles(0));
             Assert.False(Hidden(Beech()));
-            System.Console.Error.WriteLine("PROXIES: " + string.Join(" ; ", Object.Live<MeshRenderer>().Where(r => r.name.Contains("Leaf")).Select(r => Printer.Path(r.transform) + " mesh=" + r.GetComponent<MeshFilter>().sharedMesh.name + " off=" + r.forceRenderingOff + " " + r.shadowCastingMode)));
             MeshRenderer proxy = Object.Live<MeshRenderer>().Single(r => r.name.EndsWith("Leaf Shadows)"));
             Assert.Equal(ShadowCastingMode.ShadowsOnly, proxy.shadowCastingMode);
             Assert.Same(given, proxy.GetComponent<MeshFilter>().sharedMesh);
