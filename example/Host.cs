@@ -219,6 +219,8 @@ namespace CameraCull.Example
                 Input.SetKey(key, false);
             }
             Input.EndFrame();
+            Input.mousePosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+            Time.timeScale = 1f;
         }
     }
 }
