@@ -166,6 +166,7 @@ namespace CameraCull.Example
                 case "set": Set(word[1].Replace('_', ' '), word[2], string.Join(" ", word.Skip(3))); Frames(1); break;
                 case "print": output.Write(Printer.Print(this)); break;
                 case "plugins": break;
+                case "passive": PassiveTree.TamingHunting.S.Set((PassiveTree.Stat)Enum.Parse(typeof(PassiveTree.Stat), word[1], true), F(2)); Frames(1); break;
                 case "unload": Unload(); break;
                 default: World.Run(word); break;
             }
@@ -221,6 +222,7 @@ namespace CameraCull.Example
             Input.EndFrame();
             Input.mousePosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
             Time.timeScale = 1f;
+            PassiveTree.TamingHunting.S.Set(PassiveTree.Stat.ArrowRange, 0f);
         }
     }
 }

@@ -199,6 +199,9 @@ namespace CameraCull.Example
                 nw => Visual(nw, Box("wood_floor", new Vector3(-3f, 0f, -3f), new Vector3(3f, 0.1f, 3f)), "wood")));
             GamePiece(templates["wood_roof"] = Bare("wood_roof", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.1f, 0f), new Vector3(7f, 0.2f, 7f)),
                 nw => Visual(nw, Box("wood_roof", new Vector3(-3.5f, 0f, -3.5f), new Vector3(3.5f, 0.2f, 3.5f)), "wood_thatch")));
+            // A standing torch: a pole 1.4 m high.
+            GamePiece(templates["piece_groundtorch_wood"] = Bare("piece_groundtorch_wood", root => root.AddComponent<BoxCollider>().Set(new Vector3(0f, 0.7f, 0f), new Vector3(0.2f, 1.4f, 0.2f)),
+                nw => Visual(nw, Box("piece_groundtorch_wood", new Vector3(-0.1f, 0f, -0.1f), new Vector3(0.1f, 1.4f, 0.1f)), "wood")));
 
             GameObject arrow = Template("bow_projectile");
             arrow.AddComponent<Projectile>().m_gravity = 5f;
@@ -257,7 +260,7 @@ namespace CameraCull.Example
         {
             GameObject table = Template("_HammerPieceTable");
             pieceTable = table.AddComponent<PieceTable>();
-            foreach (string piece in new[] { "woodwall", "stone_wall_1x1", "wood_stair", "wood_door", "wood_pole_log", "fire_pit", "stone_pillar", "wood_floor", "wood_roof" })
+            foreach (string piece in new[] { "woodwall", "stone_wall_1x1", "wood_stair", "wood_door", "wood_pole_log", "fire_pit", "stone_pillar", "wood_floor", "wood_roof", "piece_groundtorch_wood" })
             {
                 pieceTable.m_pieces.Add(templates[piece]);
             }
@@ -529,6 +532,10 @@ namespace CameraCull.Example
                     Frames(1);
                     break;
                 case "build": Build(word[1]); break;
+                case "door":
+                    Object.FindObjectsByType<Door>(FindObjectsSortMode.None).OrderBy(d => Vector3.Distance(d.transform.position, player.transform.position)).First().Interact(player, false, false);
+                    Frames(1);
+                    break;
                 case "click":
                     if (!UnityEngine.EventSystems.EventSystem.Click(new Vector2(F(1), F(2)))) output.WriteLine("click: no button at " + word[1] + " " + word[2]);
                     Frames(1);

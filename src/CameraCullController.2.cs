@@ -479,11 +479,9 @@ namespace CameraCull
 
             if (drawCameraVolume)
             {
-                if (Plugin.CameraCylinderCollisionEnabled)
-                {
-                    DrawCameraCollisionSweep();
-                }
-                else
+                // The filtered ray tests record their sweep in both modes.
+                DrawCameraCollisionSweep();
+                if (!Plugin.CameraCylinderCollisionEnabled)
                 {
                     DrawNativeCameraCollisionProbes();
                 }

@@ -637,10 +637,10 @@ internal sealed partial class CameraCullController : MonoBehaviour
                 float magnificationStep = Plugin.CameraZoomMagnificationStep != null
                     ? Mathf.Clamp(Plugin.CameraZoomMagnificationStep.Value, CameraCylinderSafetySkin, 2f)
                     : 0.5f;
-                // Dividing by 0.05 turns scroll into steps. For example, scroll 0.1 with step 0.5
-                // adds 1.0 magnification, clamped to 1 through the maximum.
+                // Dividing by 0.1, one wheel notch, turns scroll into steps. For example, scroll
+                // 0.1 with step 0.5 adds 0.5 magnification, clamped to 1 through the maximum.
                 cameraZoomTargetMagnification = Mathf.Clamp(
-                    cameraZoomTargetMagnification + (scroll / 0.05f) * magnificationStep,
+                    cameraZoomTargetMagnification + (scroll / 0.1f) * magnificationStep,
                     1f,
                     maxMagnification);
             }

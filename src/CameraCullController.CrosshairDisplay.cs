@@ -589,11 +589,12 @@ namespace CameraCull
                     customCrosshairConfiguredFile,
                     StringComparison.OrdinalIgnoreCase))
             {
-                // A new file name clears the remembered path and write time and resets the check
-                // timer. The next lines then probe the disk immediately.
+                // A new file name clears the remembered path, sets a write time no file matches
+                // (so even a missing file drops the old texture) and resets the check timer. The
+                // next lines then probe the disk immediately.
                 customCrosshairConfiguredFile = configuredFile;
                 customCrosshairResolvedPath = null;
-                customCrosshairLastWriteUtc = DateTime.MinValue;
+                customCrosshairLastWriteUtc = DateTime.MaxValue;
                 customCrosshairNextFileCheck = 0f;
             }
             if (Time.unscaledTime < customCrosshairNextFileCheck)

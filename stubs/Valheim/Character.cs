@@ -37,6 +37,10 @@ public class Character : MonoBehaviour
     protected bool m_swimming;
     protected bool m_onGround;
     protected Collider m_groundCollider;
+    private Transform m_head;
+    private Vector3 m_headRest;
+    private float m_headCrouch;
+    private float m_stepDistance;
     private bool m_visible = true;
 
     public static bool InInterior(Vector3 position)
@@ -51,6 +55,8 @@ public class Character : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_lodGroup = GetComponent<LODGroup>();
         if (!m_eye) m_eye = FindChild(transform, "EyePos");
+        m_head = FindChild(transform, "Head");
+        if (m_head) m_headRest = m_head.localPosition;
         m_lookYaw = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
         foreach (Collider collider in GetComponentsInChildren<Collider>(true))
         {
@@ -63,6 +69,21 @@ public class Character : MonoBehaviour
         float dt = Time.deltaTime;
         if (!IsAttached()) UpdateMotion(dt);
         UpdateEyeRotation();
+        AnimateHead(dt);
+    }
+
+    // What the game's animation does to the head bone, as far as a camera sees it: walking, it
+    // sinks up to 3 cm at each footfall (one every 0.8 m) and rolls up to 2 degrees to the
+    // stepping side; crouching, it sinks 0.5 m over a quarter second.
+    private void AnimateHead(float dt)
+    {
+        if (!m_head) return;
+        float speed = m_onGround ? new Vector2(m_currentVel.x, m_currentVel.z).magnitude : 0f;
+        m_stepDistance = speed > 0.1f ? m_stepDistance + speed * dt : 0f;
+        float stride = Mathf.Sin(m_stepDistance * Mathf.PI / 0.8f);
+        m_headCrouch = Mathf.Clamp(m_headCrouch + (IsCrouching() ? 2f : -2f) * dt, 0f, 0.5f);
+        m_head.localPosition = m_headRest + Vector3.down * (m_headCrouch + 0.03f * Mathf.Abs(stride));
+        m_head.localRotation = Quaternion.Euler(0f, 0f, 2f * stride);
     }
 
     protected void UpdateEyeRotation()

@@ -83,26 +83,22 @@ namespace CameraCull.Tests
         public void BowTrajectoryPreview_FollowsTheLiveLaunchSpeed_ThePassiveTreeArrowRange_AndThePluginsAim()
         {
             Load("BowTrajectory", "PassiveTree");
-            PassiveTree.TamingHunting.S.Set(PassiveTree.Stat.ArrowRange, 0.5f);
-            try
-            {
-                Run("walk 0 10", "mouse 0 -150", "draw");
-                // As a draw-speed mod would: the live attack shoots faster than the bow's template.
-                var attack = (Attack)AccessTools.Field(typeof(Humanoid), "m_currentAttack").GetValue(World.Player);
-                attack.m_projectileVel = 70f;
-                Run("frames 2");
-                LineRenderer preview = Preview();
-                Vector3 heading = Heading(preview), end = End(preview);
-                Run("release", "frames 1");
-                Near(heading, Arrow().GetVelocity().normalized, 0.01f);
-                Assert.InRange(Arrow().GetVelocity().magnitude, 69.5f, 70.5f);
-                Run("frames 240");
-                Near(end, Arrow().transform.position, 0.05f);
-            }
-            finally
-            {
-                PassiveTree.TamingHunting.S.Set(PassiveTree.Stat.ArrowRange, 0f);
-            }
+            Run("teleport 40 0 0", "mouse 0 -80", "draw");
+            // As a draw-speed mod would: the live attack shoots faster than the bow's template.
+            var attack = (Attack)AccessTools.Field(typeof(Humanoid), "m_currentAttack").GetValue(World.Player);
+            attack.m_projectileVel = 70f;
+            Run("frames 2");
+            float reach = End(Preview()).z;
+            // Points in the passive tree's arrow range lengthen the flight the preview shows.
+            Run("passive ArrowRange 0.5", "frames 10");
+            LineRenderer preview = Preview();
+            Vector3 heading = Heading(preview), end = End(preview);
+            Assert.True(end.z > reach + 1f, end.z + " vs " + reach);
+            Run("release", "frames 1");
+            Near(heading, Arrow().GetVelocity().normalized, 0.01f);
+            Assert.InRange(Arrow().GetVelocity().magnitude, 69.5f, 70.5f);
+            Run("frames 240");
+            Near(end, Arrow().transform.position, 0.05f);
         }
 
         [Fact]

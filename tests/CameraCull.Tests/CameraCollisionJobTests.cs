@@ -120,12 +120,28 @@ namespace CameraCull.Tests
             Assert.InRange(closed, 10.25f, 10.8f);
 
             // It opens inward, its leaf sweeping through the camera's path for half a second.
-            Object.FindObjectsByType<Door>(FindObjectsSortMode.None)[0].Interact(World.Player, false, false);
-            Run("frames 15");
+            Run("door", "frames 14");
             Assert.Equal(!ignoreMovingDoor, CameraPosition.z > closed + 0.3f);
             // Standing open, the leaf is solid again.
             Run("frames 30");
             Assert.False(Ignored(Named("door")));
+        }
+
+        [Fact]
+        public void ATorchBetweenCameraAndPlayer_LetsTheCameraThroughWithItsOption_AndStopsItWithout()
+        {
+            // Built about 5 m ahead of the start; the player stands 3 m beyond it, looking up a little.
+            Run("build piece_groundtorch_wood", "teleport 0 0 8", "mouse 0 20", "frames 30");
+            Assert.Equal(4f, Reach, 2);
+            Run("set Camera_occlusion IgnoreHouseLightCollision false", "frames 30");
+            Assert.InRange(Reach, 2f, 3f);
+        }
+
+        [Fact]
+        public void CollisionVolumeDebugView_DrawsTheFilteredSweepOnTheGamesCollisionPathToo()
+        {
+            Run("set Camera EnableNewCameraCollision false", "set Debug ShowCameraCollisionVolume true", "scroll -5", "frames 30");
+            Assert.Matches(@"GL [1-9]\d* lines for camera Main Camera, colours RGBA\(1\.000, 0\.020, 0\.680", Print());
         }
 
         [Fact]

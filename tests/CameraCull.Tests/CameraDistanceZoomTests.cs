@@ -86,10 +86,10 @@ namespace CameraCull.Tests
             float start = Yaw;
             Run("mouse 10 0");
             Assert.Equal(freeTurn * Mathf.Pow(2f, -0.75f) * 0.5f, Yaw - start, 2);
-            // One notch is 0.1 of the wheel, two steps of 0.5; the second notch stops at the maximum.
+            // One notch (0.1 of the wheel) is one step of 0.5; the third notch stops at the maximum.
             Run("scroll 1", "frames 60");
-            Assert.Equal(Zoomed(3f), Fov, 1);
-            Run("scroll 1", "frames 60");
+            Assert.Equal(Zoomed(2.5f), Fov, 1);
+            Run("scroll 1", "scroll 1", "frames 60");
             Assert.Equal(Zoomed(3f), Fov, 1);
             Assert.Equal(4f, Distance(), 3);
             Run("button up 3", "frames 2");

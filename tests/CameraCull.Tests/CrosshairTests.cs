@@ -116,6 +116,9 @@ namespace CameraCull.Tests
 
             Run("set Crosshair CustomCrosshairImage plain.png", "frames 2");
             Assert.Equal("5 parts 18x18 at (960, 540) rgba(1, 0.5, 1, 0.95)", Reticle());
+            // A name found nowhere drops the image drawn before it, as a missing file at the start.
+            Run("set Crosshair CustomCrosshairImage reticle.png", "frames 2", "set Crosshair CustomCrosshairImage missing.png", "frames 2");
+            Assert.Equal("5 parts 18x18 at (960, 540) rgba(1, 0.5, 1, 0.95)", Reticle());
         }
 
         [Fact]

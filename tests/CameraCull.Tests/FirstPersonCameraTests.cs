@@ -82,7 +82,7 @@ namespace CameraCull.Tests
             Assert.True(sword.forceRenderingOff);
             Run("set Camera ShowFirstPersonWeaponsAndTools true", "set Camera ShowFirstPersonBody true", "frames 2", "button down 3", "frames 10");
             Assert.False(sword.forceRenderingOff);
-            Run("scroll 1", "scroll 1", "scroll 1", "scroll 1", "scroll 1", "scroll 1", "frames 30");
+            Run("scroll 1", "scroll 1", "scroll 1", "scroll 1", "scroll 1", "scroll 1", "scroll 1", "frames 30");
             Assert.True(sword.forceRenderingOff);
             Assert.False(body.forceRenderingOff);
             Run("button up 3", "frames 30");
@@ -90,7 +90,7 @@ namespace CameraCull.Tests
         }
 
         [Fact]
-        public void TheView_Crouches_Sways_FollowsTheHead_AndKeepsTheLensOutOfALowBeam()
+        public void TheView_Crouches_Sways_AndKeepsTheLensOutOfALowBeam()
         {
             Run("set Camera EnableFirstPersonCameraAnimations true", "set Camera EnableFirstPersonBodycamSteps false");
             EnterFirstPerson();
@@ -103,16 +103,44 @@ namespace CameraCull.Tests
             Run("key up W", "set Camera EnableFirstPersonCameraSway false", "frames 40");
             Assert.True(Tilt() < 0.00005f);
 
-            // The bodycam follows the head as the animation moves it.
-            Transform head = World.Player.GetComponentsInChildren<Transform>().First(t => t.name == "Head");
-            head.localPosition += new Vector3(0.1f, 0f, 0f);
-            Run("frames 1");
-            Assert.Equal(eye.position.x + 0.1f, camera.position.x, 3);
-            head.localPosition -= new Vector3(0.1f, 0f, 0f);
 
             // Under the beam (underside at 1.6) the lens (radius 0.109 at near 0.05, FOV 80) stops 0.01 short.
             Run("walk 0 20");
             Assert.Equal(1.6f - 0.109f - 0.01f, camera.position.y, 2);
+        }
+
+        [Fact]
+        public void Bodycam_FollowsTheWalkingHeadsBobWithFootsteps_ItsRollWithoutSway_AndItsCrouch()
+        {
+            EnterFirstPerson();
+            Transform camera = World.Camera.transform, eye = World.Player.m_eye;
+            // The camera's height over the eye, lowest and highest over a second of walking, and the most roll.
+            (float Low, float High, float Roll) Walk()
+            {
+                float low = 9f, high = -9f, roll = 0f;
+                Run("key down W");
+                for (int i = 0; i < 60; i++)
+                {
+                    Run("frames 1");
+                    low = Mathf.Min(low, camera.position.y - eye.position.y);
+                    high = Mathf.Max(high, camera.position.y - eye.position.y);
+                    roll = Mathf.Max(roll, Mathf.Abs(Mathf.DeltaAngle(0f, (Quaternion.Inverse(eye.rotation) * camera.rotation).eulerAngles.z)));
+                }
+                Run("key up W", "frames 5");
+                return (low, high, roll);
+            }
+
+            var steps = Walk();
+            Assert.InRange(steps.High - steps.Low, 0.025f, 0.035f);
+            Run("set Camera EnableFirstPersonBodycamSteps false");
+            var steady = Walk();
+            Assert.Equal(0f, steady.Low, 3);
+            Assert.Equal(0f, steady.High, 3);
+            Run("set Camera EnableFirstPersonCameraSway false");
+            Assert.InRange(Walk().Roll, 1.9f, 2.01f);
+
+            Run("set Camera EnableFirstPersonBodycamSteps true", "key down LeftControl", "key up LeftControl", "frames 30");
+            Assert.Equal(eye.position.y - 0.5f, camera.position.y, 2);
         }
 
         [Fact]
