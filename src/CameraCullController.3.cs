@@ -956,7 +956,7 @@ namespace CameraCull
             }
 
             int probesPerFrame = Mathf.Min(
-                0,
+                int.MaxValue,
                 total);
             if (probesPerFrame <= 0)
             {
