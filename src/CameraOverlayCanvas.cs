@@ -216,6 +216,9 @@ namespace CameraCull
             angles.Clear();
             active = used = 0;
             distanceVisible = false;
+            lastDistance = null;
+            lastDistanceRect = default(Rect);
+            lastCut = false;
         }
     }
 }
