@@ -157,7 +157,7 @@ namespace CameraCull
                 if (!method.IsStatic)
                 {
                     il.Emit(OpCodes.Ldarg_0);
-                    il.Emit(OpCodes.Castclass, method.DeclaringType);
+                    il.Emit(method.DeclaringType.IsValueType ? OpCodes.Unbox : OpCodes.Castclass, method.DeclaringType);
                 }
                 for (int index = 0; index < parameters.Length; index++)
                 {
@@ -168,7 +168,7 @@ namespace CameraCull
                     // lets null through for reference types.
                     il.Emit(parameters[index].ParameterType.IsValueType ? OpCodes.Unbox_Any : OpCodes.Castclass, parameters[index].ParameterType);
                 }
-                il.Emit(method.IsStatic || !method.IsVirtual ? OpCodes.Call : OpCodes.Callvirt, method);
+                il.Emit(method.IsStatic || !method.IsVirtual || method.DeclaringType.IsValueType ? OpCodes.Call : OpCodes.Callvirt, method);
                 // A void method returns null, and value-type results are boxed to fit the object
                 // return.
                 if (method.ReturnType == typeof(void)) il.Emit(OpCodes.Ldnull);
@@ -245,11 +245,11 @@ namespace CameraCull
             {
                 DynamicMethod method = new DynamicMethod("CameraFloat_" + field.Name, typeof(float), new[] { typeof(object) }, typeof(CameraRuntimeAccess), true);
                 ILGenerator il = method.GetILGenerator();
-                // The receiver is cast to the declaring type. Static fields need no receiver.
+                // The receiver is cast to the declaring type, or unboxed for a value type. Static fields need no receiver.
                 if (!field.IsStatic)
                 {
                     il.Emit(OpCodes.Ldarg_0);
-                    il.Emit(OpCodes.Castclass, field.DeclaringType);
+                    il.Emit(field.DeclaringType.IsValueType ? OpCodes.Unbox : OpCodes.Castclass, field.DeclaringType);
                 }
                 il.Emit(field.IsStatic ? OpCodes.Ldsfld : OpCodes.Ldfld, field);
                 il.Emit(OpCodes.Ret);
@@ -284,7 +284,7 @@ namespace CameraCull
                 if (!field.IsStatic)
                 {
                     il.Emit(OpCodes.Ldarg_0);
-                    il.Emit(OpCodes.Castclass, field.DeclaringType);
+                    il.Emit(field.DeclaringType.IsValueType ? OpCodes.Unbox : OpCodes.Castclass, field.DeclaringType);
                 }
                 il.Emit(OpCodes.Ldarg_1);
                 il.Emit(field.IsStatic ? OpCodes.Stsfld : OpCodes.Stfld, field);
