@@ -112,6 +112,7 @@ namespace CameraCull
             {
                 miniMapBackgroundSize = rect.size;
                 overlay.SetCaveMap(null, null, center, radius, true);
+                lastRenderedMap = null;
             }
 
             Vector3 playerOffset;
