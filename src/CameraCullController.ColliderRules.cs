@@ -1305,13 +1305,13 @@ namespace CameraCull
                 return false;
             }
 
-            Vector3 closestOnUnreduced = InverseTransformPointWithColliderReduction(
+            Vector3 unreducedPoint = InverseTransformPointWithColliderReduction(
                 collider, worldPoint, localCenter, retainedScale);
             Vector3 closestSurfacePoint = ClosestPointWithoutWarning(
-                collider, closestOnUnreduced);
+                collider, unreducedPoint);
 
             // A point that the closest-point query leaves unchanged lies inside the shape.
-            if ((closestSurfacePoint - closestOnUnreduced).sqrMagnitude <= 0.000001f)
+            if ((closestSurfacePoint - unreducedPoint).sqrMagnitude <= 0.000001f)
             {
                 isInside = true;
                 closestOnReduced = worldPoint;

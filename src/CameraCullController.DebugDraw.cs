@@ -727,22 +727,22 @@ namespace CameraCull
                 collider,
                 contactPoint - collider.bounds.center,
                 reductionFraction,
-                out Vector3 reducedOffsetInParentSpace,
-                out Vector3 reducedSizeInParentSpace,
-                out int channel,
-                out Vector3 actualOffsetInParentSpace);
+                out Vector3 localCenter,
+                out Vector3 retainedScale,
+                out int thicknessAxis,
+                out Vector3 localSize);
             Transform colliderTransform = collider.transform;
-            Vector3 halfSize = Vector3.Scale(actualOffsetInParentSpace, reducedSizeInParentSpace) * 0.5f;
+            Vector3 halfSize = Vector3.Scale(localSize, retainedScale) * 0.5f;
             // Corners are built in the collider's local space and converted to world space, so the
             // box follows the collider's rotation and scale.
-            Vector3 bottomLowerLeft = colliderTransform.TransformPoint(reducedOffsetInParentSpace + new Vector3(-halfSize.x, -halfSize.y, -halfSize.z));
-            Vector3 bottomLowerRight = colliderTransform.TransformPoint(reducedOffsetInParentSpace + new Vector3(halfSize.x, -halfSize.y, -halfSize.z));
-            Vector3 bottomUpperRight = colliderTransform.TransformPoint(reducedOffsetInParentSpace + new Vector3(halfSize.x, -halfSize.y, halfSize.z));
-            Vector3 bottomUpperLeft = colliderTransform.TransformPoint(reducedOffsetInParentSpace + new Vector3(-halfSize.x, -halfSize.y, halfSize.z));
-            Vector3 topLowerLeft = colliderTransform.TransformPoint(reducedOffsetInParentSpace + new Vector3(-halfSize.x, halfSize.y, -halfSize.z));
-            Vector3 topLowerRight = colliderTransform.TransformPoint(reducedOffsetInParentSpace + new Vector3(halfSize.x, halfSize.y, -halfSize.z));
-            Vector3 topUpperRight = colliderTransform.TransformPoint(reducedOffsetInParentSpace + new Vector3(halfSize.x, halfSize.y, halfSize.z));
-            Vector3 topUpperLeft = colliderTransform.TransformPoint(reducedOffsetInParentSpace + new Vector3(-halfSize.x, halfSize.y, halfSize.z));
+            Vector3 bottomLowerLeft = colliderTransform.TransformPoint(localCenter + new Vector3(-halfSize.x, -halfSize.y, -halfSize.z));
+            Vector3 bottomLowerRight = colliderTransform.TransformPoint(localCenter + new Vector3(halfSize.x, -halfSize.y, -halfSize.z));
+            Vector3 bottomUpperRight = colliderTransform.TransformPoint(localCenter + new Vector3(halfSize.x, -halfSize.y, halfSize.z));
+            Vector3 bottomUpperLeft = colliderTransform.TransformPoint(localCenter + new Vector3(-halfSize.x, -halfSize.y, halfSize.z));
+            Vector3 topLowerLeft = colliderTransform.TransformPoint(localCenter + new Vector3(-halfSize.x, halfSize.y, -halfSize.z));
+            Vector3 topLowerRight = colliderTransform.TransformPoint(localCenter + new Vector3(halfSize.x, halfSize.y, -halfSize.z));
+            Vector3 topUpperRight = colliderTransform.TransformPoint(localCenter + new Vector3(halfSize.x, halfSize.y, halfSize.z));
+            Vector3 topUpperLeft = colliderTransform.TransformPoint(localCenter + new Vector3(-halfSize.x, halfSize.y, halfSize.z));
 
             DrawDebugLine(bottomLowerLeft, bottomLowerRight);
             DrawDebugLine(bottomLowerRight, bottomUpperRight);

@@ -6,7 +6,7 @@ namespace CameraCull
     internal sealed partial class CameraCullController : MonoBehaviour
     {
         /// <summary>
-        /// Works out the reduced center and extents for this contact normal, then defers to the
+        /// Works out the reduced center and retained scale for this contact normal, then defers to the
         /// overload that takes them.
         /// </summary>
         private static bool TryGetReducedColliderClosestPoint(
@@ -18,22 +18,22 @@ namespace CameraCull
             out bool isInside)
         {
             Vector3 center;
-            Vector3 extents;
+            Vector3 retainedScale;
             int reducedAxis;
-            Vector3 reducedLocalAxis;
+            Vector3 localSize;
             GetCameraColliderReductionParameters(
                 collider,
                 contactNormal,
                 reductionFraction,
                 out center,
-                out extents,
+                out retainedScale,
                 out reducedAxis,
-                out reducedLocalAxis);
+                out localSize);
             return TryGetReducedColliderClosestPoint(
                 collider,
                 point,
                 center,
-                extents,
+                retainedScale,
                 out closestOnReduced,
                 out isInside);
         }
@@ -185,10 +185,10 @@ namespace CameraCull
 
             int reducedAxis;
             Vector3 center;
-            Vector3 extents;
-            Vector3 reducedLocalAxis;
-            GetCameraColliderReductionParameters(collider, surfaceNormal, fraction, out center, out extents,
-                out reducedAxis, out reducedLocalAxis);
+            Vector3 retainedScale;
+            Vector3 localSize;
+            GetCameraColliderReductionParameters(collider, surfaceNormal, fraction, out center, out retainedScale,
+                out reducedAxis, out localSize);
             // A negative axis means no axis was picked for reduction, so there is no inset.
             if (reducedAxis < 0)
             {
@@ -200,7 +200,7 @@ namespace CameraCull
                 : reducedAxis == 1
                     ? Vector3.up
                     : Vector3.forward;
-            Vector3 reducedWorldAxis = collider.transform.TransformVector(localAxis * GetVectorComponent(reducedLocalAxis, reducedAxis));
+            Vector3 reducedWorldAxis = collider.transform.TransformVector(localAxis * GetVectorComponent(localSize, reducedAxis));
             // The reduced axis carries the transform's scale through TransformVector. Projecting
             // it onto the normal keeps only the part that faces the surface. Example: a projected
             // length of 2 with fraction 0.1 gives 0.1.
