@@ -105,7 +105,7 @@ internal sealed partial class CameraCullController : MonoBehaviour
 			for (int i = 0; i < firstPersonRendererQuery.Count; i++)
 			{
 				Renderer renderer = firstPersonRendererQuery[i];
-				if ((bool)renderer && renderer.transform.IsChildOf(transform))
+				if (renderer && renderer.transform.IsChildOf(transform))
 				{
 					firstPersonPlayerCurrentRenderers.Add(renderer);
 					// Only the first value seen is recorded, so a value this code has already
@@ -114,13 +114,13 @@ internal sealed partial class CameraCullController : MonoBehaviour
 					{
 						firstPersonPlayerOriginalForceRenderingOff[renderer] = renderer.forceRenderingOff;
 					}
-					bool flag = firstPersonShowEquipped && IsFirstPersonHeldRenderer(renderer);
-					if (flag)
+					bool isHeld = firstPersonShowEquipped && IsFirstPersonHeldRenderer(renderer);
+					if (isHeld)
 					{
 						firstPersonHeldRenderers.Add(renderer);
 					}
-					firstPersonHasHeldGeometry |= flag && renderer.enabled;
-					if (flag || (firstPersonBody.Visible && IsFirstPersonBodyRenderer(renderer)))
+					firstPersonHasHeldGeometry |= isHeld && renderer.enabled;
+					if (isHeld || (firstPersonBody.Visible && IsFirstPersonBodyRenderer(renderer)))
 					{
 						firstPersonEquippedRenderers.Add(renderer);
 					}
@@ -141,35 +141,35 @@ internal sealed partial class CameraCullController : MonoBehaviour
 			}
 			for (int j = 0; j < firstPersonPlayerRendererScratch.Count; j++)
 			{
-				Renderer renderer2 = firstPersonPlayerRendererScratch[j];
-				if ((bool)renderer2)
+				Renderer staleRenderer = firstPersonPlayerRendererScratch[j];
+				if (staleRenderer)
 				{
-					renderer2.forceRenderingOff = firstPersonPlayerOriginalForceRenderingOff[renderer2];
+					staleRenderer.forceRenderingOff = firstPersonPlayerOriginalForceRenderingOff[staleRenderer];
 				}
-				firstPersonPlayerOriginalForceRenderingOff.Remove(renderer2);
+				firstPersonPlayerOriginalForceRenderingOff.Remove(staleRenderer);
 			}
 			firstPersonPlayerRendererScratch.Clear();
 		}
 		// Held items are hidden only while zoom magnification is above 5x and the option is on.
-		bool flag2 = Plugin.HideFirstPersonHeldItemsWhenZoomed != null && Plugin.HideFirstPersonHeldItemsWhenZoomed.Value && cameraZoomActive && cameraZoomMagnification > 5f;
+		bool hideHeldWhenZoomed = Plugin.HideFirstPersonHeldItemsWhenZoomed != null && Plugin.HideFirstPersonHeldItemsWhenZoomed.Value && cameraZoomActive && cameraZoomMagnification > 5f;
 		firstPersonVisibleGeometry = false;
-		foreach (KeyValuePair<Renderer, bool> item2 in firstPersonPlayerOriginalForceRenderingOff)
+		foreach (KeyValuePair<Renderer, bool> entry in firstPersonPlayerOriginalForceRenderingOff)
 		{
-			if ((bool)item2.Key)
+			if (entry.Key)
 			{
 				// A renderer is shown only if it is equipped or body geometry and not a held item
 				// suppressed by zoom.
-				bool flag3 = firstPersonEquippedRenderers.Contains(item2.Key) && (!flag2 || !firstPersonHeldRenderers.Contains(item2.Key));
+				bool shown = firstPersonEquippedRenderers.Contains(entry.Key) && (!hideHeldWhenZoomed || !firstPersonHeldRenderers.Contains(entry.Key));
 				// Shown renderers keep their original forceRenderingOff, and everything else is
 				// forced off.
-				bool flag4 = (flag3 ? item2.Value : true);
-				if (item2.Key.forceRenderingOff != flag4)
+				bool forceOff = (shown ? entry.Value : true);
+				if (entry.Key.forceRenderingOff != forceOff)
 				{
-					item2.Key.forceRenderingOff = flag4;
+					entry.Key.forceRenderingOff = forceOff;
 				}
 				// Only geometry that is shown, not originally forced off and enabled counts as
 				// visible. Motion blur guarding depends on this.
-				firstPersonVisibleGeometry |= flag3 && !item2.Value && item2.Key.enabled;
+				firstPersonVisibleGeometry |= shown && !entry.Value && entry.Key.enabled;
 			}
 		}
 	}
@@ -182,11 +182,11 @@ internal sealed partial class CameraCullController : MonoBehaviour
 		{
 			return true;
 		}
-		if ((bool)firstPersonBodycam.Head && renderer.transform.IsChildOf(firstPersonBodycam.Head))
+		if (firstPersonBodycam.Head && renderer.transform.IsChildOf(firstPersonBodycam.Head))
 		{
 			return false;
 		}
-		if (((bool)firstPersonHelmet && renderer.transform.IsChildOf(firstPersonHelmet)) || ((bool)firstPersonHair && renderer.transform.IsChildOf(firstPersonHair)) || ((bool)firstPersonBeard && renderer.transform.IsChildOf(firstPersonBeard)))
+		if ((firstPersonHelmet && renderer.transform.IsChildOf(firstPersonHelmet)) || (firstPersonHair && renderer.transform.IsChildOf(firstPersonHair)) || (firstPersonBeard && renderer.transform.IsChildOf(firstPersonBeard)))
 		{
 			return false;
 		}
@@ -282,7 +282,7 @@ internal sealed partial class CameraCullController : MonoBehaviour
 
 	private void RestoreFirstPersonNearClip()
 	{
-		if ((bool)firstPersonNearClipCamera)
+		if (firstPersonNearClipCamera)
 		{
 			firstPersonNearClipCamera.nearClipPlane = firstPersonOriginalNearClip;
 		}
@@ -298,29 +298,29 @@ internal sealed partial class CameraCullController : MonoBehaviour
 		{
 			firstPersonAnimationPlayer = firstPersonRenderingPlayer;
 			firstPersonNextPlatformReadAt = Time.unscaledTime + CameraCylinderSafetySkin;
-			Component component = null;
+			Component ship = null;
 			try
 			{
 				if (firstPersonStandingShip != null)
 				{
 					// Any exception from the ship lookup is swallowed; the parent boat check below
 					// serves as the fallback.
-					component = firstPersonStandingShip(firstPersonRenderingPlayer);
+					ship = firstPersonStandingShip(firstPersonRenderingPlayer);
 				}
 			}
 			catch
 			{
 			}
-			Transform transform = (component ? component.transform : null);
-			if (!transform && (bool)player.parent && IsBoatObject(player.parent))
+			Transform platform = (ship ? ship.transform : null);
+			if (!platform && player.parent && IsBoatObject(player.parent))
 			{
-				transform = player.parent;
+				platform = player.parent;
 			}
 			// A platform change drops sway history, so the jump between reference frames is not
 			// read as motion.
-			if (transform != firstPersonAnimationPlatform)
+			if (platform != firstPersonAnimationPlatform)
 			{
-				firstPersonAnimationPlatform = transform;
+				firstPersonAnimationPlatform = platform;
 				firstPersonSwayPositionReady = false;
 				firstPersonSwaySpeed = 0f;
 			}
@@ -368,27 +368,27 @@ internal sealed partial class CameraCullController : MonoBehaviour
 	private void ApplyFirstPersonPresentationPose(Camera camera)
 	{
 		ApplyFirstPersonRenderHeading(camera);
-		bool flag = Plugin.EnableFirstPersonCameraSway != null && Plugin.EnableFirstPersonCameraSway.Value;
-		float num = firstPersonCrouchOffset;
+		bool swayEnabled = Plugin.EnableFirstPersonCameraSway != null && Plugin.EnableFirstPersonCameraSway.Value;
+		float verticalOffset = firstPersonCrouchOffset;
 		Vector3 worldPosition = firstPersonPresentationBasePosition;
-		Quaternion quaternion = firstPersonPresentationBaseRotation;
+		Quaternion presentationRotation = firstPersonPresentationBaseRotation;
 		Vector3 position = Vector3.zero;
 		Quaternion rotation = Quaternion.identity;
-		bool flag2 = Plugin.EnableFirstPersonBodycamSteps != null && Plugin.EnableFirstPersonBodycamSteps.Value;
+		bool bodycamStepsEnabled = Plugin.EnableFirstPersonBodycamSteps != null && Plugin.EnableFirstPersonBodycamSteps.Value;
 		// Bodycam steps replace the crouch offset. With sway enabled, the bodycam rotation is
 		// skipped and sway rotation is applied instead.
-		firstPersonBodycamPoseApplied = Plugin.EnableFirstPersonBodycam != null && Plugin.EnableFirstPersonBodycam.Value && firstPersonBodycam.TryGetPose(!flag2, quaternion, out position, out rotation);
+		firstPersonBodycamPoseApplied = Plugin.EnableFirstPersonBodycam != null && Plugin.EnableFirstPersonBodycam.Value && firstPersonBodycam.TryGetPose(!bodycamStepsEnabled, presentationRotation, out position, out rotation);
 		if (firstPersonBodycamPoseApplied)
 		{
 			worldPosition = position;
-			if (!flag)
+			if (!swayEnabled)
 			{
-				quaternion *= rotation;
+				presentationRotation *= rotation;
 			}
-			num = (flag2 ? 0f : firstPersonCrouchOffset);
+			verticalOffset = (bodycamStepsEnabled ? 0f : firstPersonCrouchOffset);
 		}
-		camera.transform.position = ConstrainFirstPersonWorldPosition(camera, worldPosition + Vector3.up * num);
-		camera.transform.rotation = quaternion * (flag ? firstPersonSwayRotation : Quaternion.identity);
+		camera.transform.position = ConstrainFirstPersonWorldPosition(camera, worldPosition + Vector3.up * verticalOffset);
+		camera.transform.rotation = presentationRotation * (swayEnabled ? firstPersonSwayRotation : Quaternion.identity);
 	}
 
 	private void RefreshFirstPersonPresentationAtRender(Camera camera)
@@ -484,8 +484,8 @@ internal sealed partial class CameraCullController : MonoBehaviour
 				cameraEnvironmentNetViewType = AccessTools.TypeByName("ZNetView");
 			}
 			// 4 m radius, all layers, triggers ignored. Hits beyond the buffer length are dropped.
-			int num = Physics.OverlapSphereNonAlloc(cameraPosition, 4f, cameraEnvironmentHits, -1, QueryTriggerInteraction.Ignore);
-			for (int i = 0; i < num; i++)
+			int hitCount = Physics.OverlapSphereNonAlloc(cameraPosition, 4f, cameraEnvironmentHits, -1, QueryTriggerInteraction.Ignore);
+			for (int i = 0; i < hitCount; i++)
 			{
 				Collider collider = cameraEnvironmentHits[i];
 				if (!collider || IsOwnCollider(collider, player) || IsPlacementPreviewCollider(collider, player))
@@ -494,21 +494,21 @@ internal sealed partial class CameraCullController : MonoBehaviour
 				}
 				// Group renderers by LODGroup first, then by ZNetView, then by the collider's
 				// parent, and finally by the collider itself.
-				LODGroup componentInParent = collider.GetComponentInParent<LODGroup>();
-				Transform root = (componentInParent ? componentInParent.transform : null);
+				LODGroup lodGroup = collider.GetComponentInParent<LODGroup>();
+				Transform root = (lodGroup ? lodGroup.transform : null);
 				if (!root && cameraEnvironmentNetViewType != null)
 				{
-					Component componentInParent2 = collider.GetComponentInParent(cameraEnvironmentNetViewType);
-					if ((bool)componentInParent2)
+					Component netView = collider.GetComponentInParent(cameraEnvironmentNetViewType);
+					if (netView)
 					{
-						root = componentInParent2.transform;
+						root = netView.transform;
 					}
 				}
 				if (!root)
 				{
 					root = (collider.transform.parent ? collider.transform.parent : collider.transform);
 				}
-				if (!cameraEnvironmentRoots.TryGetValue(root, out var value))
+				if (!cameraEnvironmentRoots.TryGetValue(root, out var renderers))
 				{
 					// The root cache is capped at 512 entries by clearing it entirely, not by
 					// evicting single entries.
@@ -518,13 +518,13 @@ internal sealed partial class CameraCullController : MonoBehaviour
 					}
 					// Only active renderers are cached; ones activated later are missed until the
 					// cache is cleared.
-					cameraEnvironmentRoots[root] = (value = root.GetComponentsInChildren<Renderer>(false));
+					cameraEnvironmentRoots[root] = (renderers = root.GetComponentsInChildren<Renderer>(false));
 				}
-				for (int j = 0; j < value.Length; j++)
+				for (int j = 0; j < renderers.Length; j++)
 				{
-					if ((bool)value[j])
+					if (renderers[j])
 					{
-						cameraEnvironmentRenderers.Add(value[j]);
+						cameraEnvironmentRenderers.Add(renderers[j]);
 					}
 				}
 			}
@@ -557,8 +557,8 @@ internal sealed partial class CameraCullController : MonoBehaviour
 
 	private static Vector3 RetractCameraCollisionOrbit(Vector3 anchor, Vector3 requested, float safeDistance)
 	{
-		System.Numerics.Vector3 num = CameraCollisionOrbit.Retract(ContactVector(anchor), ContactVector(requested), safeDistance);
-		return new Vector3(num.X, num.Y, num.Z);
+		System.Numerics.Vector3 retracted = CameraCollisionOrbit.Retract(ContactVector(anchor), ContactVector(requested), safeDistance);
+		return new Vector3(retracted.X, retracted.Y, retracted.Z);
 	}
 
 	private bool TryGetCameraRenderEyePosition(object gameCameraInstance, out Vector3 position)
@@ -574,34 +574,34 @@ internal sealed partial class CameraCullController : MonoBehaviour
 			position = cameraRenderEyePosition;
 			return true;
 		}
-		if (!TryGetCharacterEyePosition(out var position2) || !TryGetLocalPlayer(out var player))
+		if (!TryGetCharacterEyePosition(out var eyePosition) || !TryGetLocalPlayer(out var player))
 		{
 			return false;
 		}
 		EnsureGameCameraReflection(gameCameraInstance.GetType());
-		position = position2;
+		position = eyePosition;
 		cameraRenderedPlayerPosition = player.position;
 		try
 		{
-			if (gameCameraGetCameraOffsetMethod != null && TryGetCameraPivotEyePosition(gameCameraInstance, out var position3))
+			if (gameCameraGetCameraOffsetMethod != null && TryGetCameraPivotEyePosition(gameCameraInstance, out var pivotEyePosition))
 			{
 				// The offset method takes the local player as its argument; the slot is cleared in
 				// finally so the array holds no reference to it.
 				cameraRenderOffsetArguments[0] = ReadStaticMember(localPlayerMember);
-				if (gameCameraGetCameraOffsetMethod.Invoke(gameCameraInstance, cameraRenderOffsetArguments) is Vector3 vector)
+				if (gameCameraGetCameraOffsetMethod.Invoke(gameCameraInstance, cameraRenderOffsetArguments) is Vector3 cameraOffset)
 				{
 					// The eye is the pivot minus the camera offset. The player position uses the
 					// base offset when it is readable; otherwise it is shifted by the same eye
 					// delta.
-					position = position3 - vector;
-					cameraRenderedPlayerPosition = ((gameCameraCurrentBaseOffsetField != null && CameraRuntimeAccess.TryValue<Vector3>(gameCameraCurrentBaseOffsetField, gameCameraInstance, out var value)) ? (position - value) : (player.position + position - position2));
+					position = pivotEyePosition - cameraOffset;
+					cameraRenderedPlayerPosition = ((gameCameraCurrentBaseOffsetField != null && CameraRuntimeAccess.TryValue<Vector3>(gameCameraCurrentBaseOffsetField, gameCameraInstance, out var baseOffset)) ? (position - baseOffset) : (player.position + position - eyePosition));
 				}
 			}
 		}
 		catch
 		{
 			// Any reflection failure falls back to the raw eye and player transform.
-			position = position2;
+			position = eyePosition;
 			cameraRenderedPlayerPosition = player.position;
 		}
 		finally
@@ -653,12 +653,12 @@ internal sealed partial class CameraCullController : MonoBehaviour
 		try
 		{
 			hits = buffer;
-			int num = ((radius > 0f) ? Physics.SphereCastNonAlloc(origin, radius, direction, buffer, distance, mask, QueryTriggerInteraction.Ignore) : Physics.RaycastNonAlloc(origin, direction, buffer, distance, mask, QueryTriggerInteraction.Ignore));
+			int hitCount = ((radius > 0f) ? Physics.SphereCastNonAlloc(origin, radius, direction, buffer, distance, mask, QueryTriggerInteraction.Ignore) : Physics.RaycastNonAlloc(origin, direction, buffer, distance, mask, QueryTriggerInteraction.Ignore));
 			// A full buffer may have dropped hits, so the query is repeated with the allocating
 			// variant.
-			if (num < buffer.Length)
+			if (hitCount < buffer.Length)
 			{
-				return num;
+				return hitCount;
 			}
 			hits = ((radius > 0f) ? Physics.SphereCastAll(origin, radius, direction, distance, mask, QueryTriggerInteraction.Ignore) : Physics.RaycastAll(origin, direction, distance, mask, QueryTriggerInteraction.Ignore));
 			return hits.Length;
@@ -694,17 +694,17 @@ internal sealed partial class CameraCullController : MonoBehaviour
 	{
 		position = Vector3.zero;
 		EnsureReflection();
-		Component component = ReadStaticMember(localPlayerMember) as Component;
-		if (!component)
+		Component localPlayer = ReadStaticMember(localPlayerMember) as Component;
+		if (!localPlayer)
 		{
 			return false;
 		}
-		Transform transform = ReadMember(playerEyeMember, component) as Transform;
-		if (!transform)
+		Transform eye = ReadMember(playerEyeMember, localPlayer) as Transform;
+		if (!eye)
 		{
 			return false;
 		}
-		position = transform.position;
+		position = eye.position;
 		return true;
 	}
 
@@ -733,14 +733,14 @@ internal sealed partial class CameraCullController : MonoBehaviour
 				layer = 2
 			};
 			cameraContactSphereProbe = cameraContactSphereProbeObject.AddComponent<SphereCollider>();
-			((Collider)cameraContactSphereProbe).enabled = false;
-			((Collider)cameraContactSphereProbe).isTrigger = true;
+			cameraContactSphereProbe.enabled = false;
+			cameraContactSphereProbe.isTrigger = true;
 		}
 		// Radius is kept at least 0.001 so a zero or negative radius still gives a valid sphere.
-		float num = Mathf.Max(0.001f, radius);
-		if (cameraContactSphereProbe.radius != num)
+		float clampedRadius = Mathf.Max(0.001f, radius);
+		if (cameraContactSphereProbe.radius != clampedRadius)
 		{
-			cameraContactSphereProbe.radius = num;
+			cameraContactSphereProbe.radius = clampedRadius;
 		}
 		if (cameraContactSphereProbe.center != Vector3.zero)
 		{
@@ -769,13 +769,13 @@ internal sealed partial class CameraCullController : MonoBehaviour
 	{
 		hit = default(RaycastHit);
 		Vector3 offset = position - characterSide;
-		float num = offset.magnitude;
+		float distance = offset.magnitude;
 		// Under 1 mm there is no usable direction, so no hit is reported.
-		if (num <= 0.001f)
+		if (distance <= 0.001f)
 		{
 			return false;
 		}
 		// The extra 0.01 lets a surface lying exactly at the position still be hit.
-		return RaycastCameraSurface(collider, new Ray(characterSide, offset / num), num + 0.01f, out hit);
+		return RaycastCameraSurface(collider, new Ray(characterSide, offset / distance), distance + 0.01f, out hit);
 	}
 }

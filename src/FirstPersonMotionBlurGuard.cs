@@ -102,11 +102,11 @@ internal sealed class FirstPersonMotionBlurGuard
         // on every render.
         var read = new System.Reflection.Emit.DynamicMethod("FirstPersonReadMotionBlur",
             typeof(bool), new[] { typeof(object) }, typeof(FirstPersonMotionBlurGuard), true);
-        var readeIl = read.GetILGenerator();
-        readeIl.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
-        readeIl.Emit(System.Reflection.Emit.OpCodes.Castclass, get.DeclaringType);
-        readeIl.Emit(System.Reflection.Emit.OpCodes.Callvirt, get);
-        readeIl.Emit(System.Reflection.Emit.OpCodes.Ret);
+        var readIl = read.GetILGenerator();
+        readIl.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+        readIl.Emit(System.Reflection.Emit.OpCodes.Castclass, get.DeclaringType);
+        readIl.Emit(System.Reflection.Emit.OpCodes.Callvirt, get);
+        readIl.Emit(System.Reflection.Emit.OpCodes.Ret);
         readEnabled = (Func<object, bool>)read.CreateDelegate(typeof(Func<object, bool>));
         var write = new System.Reflection.Emit.DynamicMethod("FirstPersonWriteMotionBlur",
             typeof(void), new[] { typeof(object), typeof(bool) },

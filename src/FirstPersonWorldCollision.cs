@@ -27,10 +27,10 @@ internal sealed class FirstPersonWorldCollision
     /// </summary>
     internal static float LensRadius(float nearClip, float fieldOfView, float aspect)
     {
-        var n = Mathf.Clamp(nearClip, 0.01f, 0.1f);
-        var z = n * Mathf.Tan(Mathf.Clamp(fieldOfView, 1f, 150f) * Mathf.Deg2Rad * 0.5f);
-        var x = z * Mathf.Clamp(aspect, 0.2f, 5f);
-        return Mathf.Clamp(Mathf.Sqrt((n * n) + (z * z) + (x * x)) + 0.01f, 0.035f, 0.25f);
+        var near = Mathf.Clamp(nearClip, 0.01f, 0.1f);
+        var halfHeight = near * Mathf.Tan(Mathf.Clamp(fieldOfView, 1f, 150f) * Mathf.Deg2Rad * 0.5f);
+        var halfWidth = halfHeight * Mathf.Clamp(aspect, 0.2f, 5f);
+        return Mathf.Clamp(Mathf.Sqrt((near * near) + (halfHeight * halfHeight) + (halfWidth * halfWidth)) + 0.01f, 0.035f, 0.25f);
     }
 
     internal Vector3 Resolve(Vector3 anchor, Vector3 desired, float radius,
@@ -65,9 +65,8 @@ internal sealed class FirstPersonWorldCollision
         if (!clear)
         {
             // The last safe position is used only if it lies within 2 units of the anchor.
-            var fallback = hasSafePosition && ((safePosition - anchor).sqrMagnitude < 4f) ?
+            result = hasSafePosition && ((safePosition - anchor).sqrMagnitude < 4f) ?
                 safePosition : anchor;
-            result = fallback;
             clear = MakeClear(ref result, radius, ignored);
             if (!clear)
             {
