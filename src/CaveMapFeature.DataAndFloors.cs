@@ -14,7 +14,7 @@ namespace CameraCull
         /// Keys are compared ordinally, so ids differing only in case are distinct maps.
         /// </summary>
         private readonly Dictionary<string, CaveMapData> caveMaps = new Dictionary<string, CaveMapData>(StringComparer.Ordinal);
-        private readonly List<string> caveOrder = new List<string>(24);
+        private readonly List<string> caveOrder = new List<string>(MaximumCavesPerWorld);
         private readonly List<CaveRoomDraw> visibleRooms = new List<CaveRoomDraw>(64);
         private readonly List<CaveDoorDraw> visibleDoors = new List<CaveDoorDraw>(96);
         private readonly List<CaveRoomDraw> fullMapRooms = new List<CaveRoomDraw>(64);
@@ -32,7 +32,7 @@ namespace CameraCull
         private int lastSmallZoomReadFrame = -1;
         private float smallMapZoomScale = 1f;
         private float caveMinimapZoomOutMultiplier = 1f;
-        private float currentSmallMapZoom = 0.01f;
+        private float currentSmallMapZoom = DefaultSmallMapZoom;
         private int fullMapLayoutRevision = -1;
         private int fullMapLayoutFloor = int.MinValue;
         private float fullMapLayoutWidth = -1f;

@@ -791,21 +791,21 @@ namespace CameraCull
                 return;
             }
             Vector2 pointer = GetMapPointer();
-            Vector3 memoryPoint;
-            bool insideMemory = TryGetCaveMapPoint(pointer, out memoryPoint);
+            Vector3 cavePoint;
+            bool onCaveMap = TryGetCaveMapPoint(pointer, out cavePoint);
             // Ping and grave editing act only when the pointer maps to a cave point. A left press
             // outside the cave area never starts a drag.
-            if (Input.GetMouseButtonDown(2) && insideMemory)
+            if (Input.GetMouseButtonDown(2) && onCaveMap)
             {
                 TryPingCaveGrave();
             }
-            if (Input.GetMouseButtonDown(1) && insideMemory)
+            if (Input.GetMouseButtonDown(1) && onCaveMap)
             {
-                EditCaveGrave(memoryPoint, true);
+                EditCaveGrave(cavePoint, true);
             }
             if (Input.GetMouseButtonDown(0))
             {
-                fullMapDragging = insideMemory;
+                fullMapDragging = onCaveMap;
                 mapLeftDownPointer = pointer;
                 fullMapLastMousePosition = pointer;
                 mapLeftDownAt = Time.unscaledTime;
@@ -820,12 +820,12 @@ namespace CameraCull
             }
             if (Input.GetMouseButtonUp(0))
             {
-                // Only a small, quick release on accepted grave memory is a selection.
+                // Only a small, quick release on an accepted cave point is a selection.
                 // A scroll, an outside click, and a slow hold never mutate pin state.
-                if (fullMapDragging && !mapPointerMoved && insideMemory &&
+                if (fullMapDragging && !mapPointerMoved && onCaveMap &&
                     Time.unscaledTime - mapLeftDownAt < 0.45f)
                 {
-                    EditCaveGrave(memoryPoint, false);
+                    EditCaveGrave(cavePoint, false);
                 }
                 fullMapDragging = false;
             }
@@ -849,15 +849,15 @@ namespace CameraCull
         {
             fullMapRooms.Clear();
             fullMapDoors.Clear();
-            float width;
-            float depth;
+            float centerX;
+            float centerZ;
             float scale;
             GetFullMapProjection(
-                map, panelRect, floorBand, out width, out depth, out scale);
+                map, panelRect, floorBand, out centerX, out centerZ, out scale);
             // The first two projection outputs are stored as the map centre in metres relative to
             // the dungeon origin. Pins, portals and the player focus all subtract them.
-            fullMapCenterX = width;
-            fullMapCenterZ = depth;
+            fullMapCenterX = centerX;
+            fullMapCenterZ = centerZ;
             fullMapScale = scale;
             Vector2 center = panelRect.center;
             for (int i = 0; i < map.Rooms.Count; i++)
@@ -873,8 +873,8 @@ namespace CameraCull
                     continue;
                 }
                 Vector2 roomCenter = center + new Vector2(
-                    room.Center.x - (activeDungeonLocation ? activeDungeonLocation.transform.position.x : 0f) - width,
-                    room.Center.z - (activeDungeonLocation ? activeDungeonLocation.transform.position.z : 0f) - depth) * scale;
+                    room.Center.x - (activeDungeonLocation ? activeDungeonLocation.transform.position.x : 0f) - centerX,
+                    room.Center.z - (activeDungeonLocation ? activeDungeonLocation.transform.position.z : 0f) - centerZ) * scale;
                 Vector3 worldX = room.Rotation * Vector3.right;
                 Vector3 worldZ = room.Rotation * Vector3.forward;
                 fullMapRooms.Add(new CaveRoomDraw
@@ -890,7 +890,7 @@ namespace CameraCull
             // points land on the same pixels as the rooms above.
             BuildVisibleDoorDraws(
                 map, origin, scale,
-                center - new Vector2(width, depth) * scale,
+                center - new Vector2(centerX, centerZ) * scale,
                 floorBand, fullMapDoors);
             fullMapPlan.SetCaveMap(fullMapRooms, fullMapDoors, Vector2.zero, 0f, false);
             fullMapLayoutRevision = map.Revision;

@@ -564,7 +564,7 @@ namespace CameraCull
             supportingHeight = float.NaN;
             // The ray starts 0.55 above the position so the floor under the feet is hit. The mask
             // skips Unity's Ignore Raycast layer (layer 2).
-            int hitCount = Physics.RaycastNonAlloc(position + Vector3.up * 0.55f, Vector3.down, supportingFloorHits, ActiveCaveDetectionInterval, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            int hitCount = Physics.RaycastNonAlloc(position + Vector3.up * 0.55f, Vector3.down, supportingFloorHits, ActiveCaveDetectionInterval, IgnoreRaycastMask, QueryTriggerInteraction.Ignore);
             CaveRoomShape nearest = null;
             float nearestHeight = float.NegativeInfinity;
             for (int hitIndex = 0; hitIndex < hitCount; hitIndex++)

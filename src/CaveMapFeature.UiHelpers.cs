@@ -102,8 +102,7 @@ internal sealed partial class CaveMapFeature
             overlayTransform.SetParent(native.parent, false);
             CopyRectTransform(native, overlayRoot.GetComponent<RectTransform>());
         }
-        var parent = native.parent;
-        var index = Mathf.Min(native.GetSiblingIndex() + 1, parent.childCount - 1);
+        var index = Mathf.Min(native.GetSiblingIndex() + 1, native.parent.childCount - 1);
         if (overlayTransform.GetSiblingIndex() != index) overlayTransform.SetSiblingIndex(index);
     }
 

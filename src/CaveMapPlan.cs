@@ -11,8 +11,8 @@ namespace CameraCull
     // rebuilt, regardless of room or connector count.
     internal sealed class CaveMapPlan : MaskableGraphic
     {
-        readonly List<Vector2> polygon = new List<Vector2>(8);
-        readonly List<Vector2> innerPolygon = new List<Vector2>(8);
+        readonly List<Vector2> polygon = new List<Vector2>(OutlineSampleCount);
+        readonly List<Vector2> innerPolygon = new List<Vector2>(OutlineSampleCount);
         List<CaveRoomDraw> rooms;
         List<CaveDoorDraw> doors;
         Vector2 panelCenter;
