@@ -324,15 +324,15 @@ internal static class NativeConstructionColliders
                 Bounds union = new Bounds(box.center, box.size);
                 // The union of all compatible box colliders, expressed in this box's local space,
                 // tells which faces lie on the outside of the assembly. When bodyOwnsWhole is set,
-                // the union stays the box's own bounds. found is set when no union exists, because
-                // a compatible part is not a box or is not axis-aligned with this one. In that
-                // case the box falls back to the point-based assigned fit.
-                bool found = !bodyOwnsWhole && !TryGetBoxUnion(box, partColliders, out union);
+                // the union stays the box's own bounds. useAssignedFit is set when no union exists,
+                // because a compatible part is not a box or is not axis-aligned with this one. In
+                // that case the box falls back to the point-based assigned fit.
+                bool useAssignedFit = !bodyOwnsWhole && !TryGetBoxUnion(box, partColliders, out union);
                 // A piece with a single compatible collider also takes the assigned fit, unless
                 // its name is listed as a solid-box or non-structural piece.
                 if (!bodyOwnsWhole && partColliders.Count == 1 && !NativeConstructionManifest.IsSolidBoxPiece(name) && !NativeConstructionManifest.IsNonStructuralPiece(name))
-                    found = true;
-                if (found)
+                    useAssignedFit = true;
+                if (useAssignedFit)
                 {
                     if (!TryFitAssignedBox(part, parts, name, out Bounds assigned))
                     {
@@ -363,16 +363,16 @@ internal static class NativeConstructionColliders
                     // Half a world unit expressed in this box's local units along the axis. For
                     // example, a lossy scale of 2 gives 0.25 local units, and a scale of 0.5 gives
                     // 1.0.
-                    float oneUnitFace = 0.5f / Mathf.Max(0.0001f, Mathf.Abs(scale[axis]));
+                    float maxLocalGrowth = MaximumFaceGrowth / Mathf.Max(0.0001f, Mathf.Abs(scale[axis]));
                     // A face counts as exposed when it sits on the union's outer boundary, within
                     // GeometryTolerance, and the visible body reaches more than half a world unit
                     // past it. Such a box is handed to TryFitAssignedBox instead of the
                     // visual-bounds fit.
-                    bool pointsOutward = Mathf.Abs(original.min[axis] - union.min[axis]) <= GeometryTolerance && original.min[axis] - visualBounds.min[axis] > oneUnitFace ||
-                                         Mathf.Abs(original.max[axis] - union.max[axis]) <= GeometryTolerance && visualBounds.max[axis] - original.max[axis] > oneUnitFace;
+                    bool pointsOutward = Mathf.Abs(original.min[axis] - union.min[axis]) <= GeometryTolerance && original.min[axis] - visualBounds.min[axis] > maxLocalGrowth ||
+                                         Mathf.Abs(original.max[axis] - union.max[axis]) <= GeometryTolerance && visualBounds.max[axis] - original.max[axis] > maxLocalGrowth;
                     exposedExteriorFace |= pointsOutward;
                     float expandedMinimum, expandedMaximum;
-                    NativeConstructionFitGeometry.ExpandExteriorAxis(original.min[axis], original.max[axis], union.min[axis], union.max[axis], visualBounds.min[axis], visualBounds.max[axis], GeometryTolerance, oneUnitFace, out expandedMinimum, out expandedMaximum);
+                    NativeConstructionFitGeometry.ExpandExteriorAxis(original.min[axis], original.max[axis], union.min[axis], union.max[axis], visualBounds.min[axis], visualBounds.max[axis], GeometryTolerance, maxLocalGrowth, out expandedMinimum, out expandedMaximum);
                     visualMinimum[axis] = expandedMinimum;
                     visualMaximum[axis] = expandedMaximum;
                 }
@@ -425,15 +425,15 @@ internal static class NativeConstructionColliders
                 Vector3 world = part.Matrix.MultiplyPoint3x4(sphere.center);
                 foreach (Vector3 point in part.Points)
                 {
-                    // requiredWorld holds the radius needed in the sphere's local units: the world
+                    // requiredRadius holds the radius needed in the sphere's local units: the world
                     // distance divided by the largest axis scale. For example, a distance of 3
                     // with a largest scale of 2 gives 1.5.
-                    float requiredWorld = (part.Matrix.MultiplyPoint3x4(point) - world).magnitude / Mathf.Max(0.0001f, largest);
+                    float requiredRadius = (part.Matrix.MultiplyPoint3x4(point) - world).magnitude / Mathf.Max(0.0001f, largest);
                     // A point is covered only when the growth it needs is at most 0.5 world units.
                     // With radius 1, a needed 1.5 and scale 2 would grow the surface by 1.0, so
                     // that point is ignored rather than covered.
-                    if ((requiredWorld - sphere.radius) * largest <= 0.5f)
-                        radius = Mathf.Max(radius, requiredWorld);
+                    if ((requiredRadius - sphere.radius) * largest <= MaximumFaceGrowth)
+                        radius = Mathf.Max(radius, requiredRadius);
                 }
                 if (Math.Abs(radius - sphere.radius) <= 0.0001f)
                     unchanged++;
@@ -457,16 +457,15 @@ internal static class NativeConstructionColliders
                 foreach (Vector3 point in part.Points)
                 {
                     Vector3 delta = point - capsule.center;
-                    float requiredWorld = Mathf.Sqrt(delta[radialA] * delta[radialA] * part.Scale[radialA] * part.Scale[radialA] + delta[radialB] * delta[radialB] * part.Scale[radialB] * part.Scale[radialB]) / Mathf.Max(0.0001f, largest);
-                    if ((requiredWorld - capsule.radius) * largest <= 0.5f)
-                        radius = Mathf.Max(radius, requiredWorld);
+                    float requiredRadius = Mathf.Sqrt(delta[radialA] * delta[radialA] * part.Scale[radialA] * part.Scale[radialA] + delta[radialB] * delta[radialB] * part.Scale[radialB] * part.Scale[radialB]) / Mathf.Max(0.0001f, largest);
+                    if ((requiredRadius - capsule.radius) * largest <= MaximumFaceGrowth)
+                        radius = Mathf.Max(radius, requiredRadius);
                 }
 
-                float height = capsule.height;
                 float largestRadial = Mathf.Max(part.Scale[radialA], part.Scale[radialB]);
                 // The height starts at least at the capsule's diameter, measured along its own
                 // axis, because a capsule is never shorter than twice its radius.
-                float requiredWidth = Mathf.Max(height, 2f * radius * largestRadial / Mathf.Max(0.0001f, part.Scale[direction]));
+                float fittedHeight = Mathf.Max(capsule.height, 2f * radius * largestRadial / Mathf.Max(0.0001f, part.Scale[direction]));
                 foreach (Vector3 point in part.Points)
                 {
                     Vector3 delta = point - capsule.center;
@@ -478,18 +477,18 @@ internal static class NativeConstructionColliders
                     float requiredHeight = 2f * (requiredRadial + requiredAxial) / Mathf.Max(0.0001f, part.Scale[direction]);
                     // Each end may move by at most 0.5 world units for a single point. The height
                     // change is split between the two ends, which is why it is multiplied by 0.5.
-                    if ((requiredHeight - capsule.height) * part.Scale[direction] * 0.5f <= 0.5f)
-                        requiredWidth = Mathf.Max(requiredWidth, requiredHeight);
+                    if ((requiredHeight - capsule.height) * part.Scale[direction] * 0.5f <= MaximumFaceGrowth)
+                        fittedHeight = Mathf.Max(fittedHeight, requiredHeight);
                 }
-                float fittedHeight = requiredWidth - capsule.height;
+                float heightIncrease = fittedHeight - capsule.height;
                 // The diameter floor alone can force a larger change than the per-point limit.
                 // Such a capsule is counted as unsupported and left as it is.
-                if (fittedHeight * part.Scale[direction] * 0.5f > 0.5f)
+                if (heightIncrease * part.Scale[direction] * 0.5f > MaximumFaceGrowth)
                     unsupported++;
-                else if (Math.Abs(radius - capsule.radius) <= 0.0001f && Math.Abs(requiredWidth - capsule.height) <= 0.0001f)
+                else if (Math.Abs(radius - capsule.radius) <= 0.0001f && Math.Abs(fittedHeight - capsule.height) <= 0.0001f)
                     unchanged++;
                 else
-                    edits.Add(ColliderPlan.ForCapsule(prefab.transform, capsule, radius, requiredWidth));
+                    edits.Add(ColliderPlan.ForCapsule(prefab.transform, capsule, radius, fittedHeight));
             }
             else
                 unsupported++;
@@ -790,7 +789,7 @@ internal static class NativeConstructionColliders
                 // union, within GeometryTolerance. Solid-box, non-structural and stair pieces may
                 // grow on every face. Growth is limited to half a world unit, converted into this
                 // axis's local units.
-                ExpandAssignedFace(point[axis], point[first], point[second], minimum[axis], maximum[axis], minimum[first], maximum[first], minimum[second], maximum[second], 0.5f / Mathf.Max(0.0001f, part.Scale[axis]), solidAssembly || Math.Abs(minimum[axis] - union.min[axis]) <= GeometryTolerance, solidAssembly || Math.Abs(maximum[axis] - union.max[axis]) <= GeometryTolerance, ref faceMinimum, ref faceMaximum);
+                ExpandAssignedFace(point[axis], point[first], point[second], minimum[axis], maximum[axis], minimum[first], maximum[first], minimum[second], maximum[second], MaximumFaceGrowth / Mathf.Max(0.0001f, part.Scale[axis]), solidAssembly || Math.Abs(minimum[axis] - union.min[axis]) <= GeometryTolerance, solidAssembly || Math.Abs(maximum[axis] - union.max[axis]) <= GeometryTolerance, ref faceMinimum, ref faceMaximum);
                 fittedMinimum[axis] = faceMinimum;
                 fittedMaximum[axis] = faceMaximum;
             }
@@ -905,8 +904,7 @@ internal static class NativeConstructionColliders
         // destroyed before the exception continues.
         if (bake)
         {
-            Mesh baked = new Mesh { name = sourceMesh.name + " [native body pose]" };
-            mesh = baked;
+            mesh = new Mesh { name = sourceMesh.name + " [native body pose]" };
             try { ((SkinnedMeshRenderer)renderer).BakeMesh(mesh, false); }
             catch
             {
@@ -1111,15 +1109,15 @@ internal static class NativeConstructionColliders
             {
                 if (collider.convex)
                 {
-                    Bounds original = default(Bounds);
+                    Bounds combinedBounds = default(Bounds);
                     bool any = false;
                     foreach (Vector3 point in supported)
-                        EncapsulatePoint(point, ref original, ref any);
+                        EncapsulatePoint(point, ref combinedBounds, ref any);
                     // For a convex collider, any axis where the combined points reach more than
                     // 0.5 world units beyond the part's bounds rejects the fit.
                     for (int axis = 0; axis < 3; axis++)
-                        if ((part.Bounds.min[axis] - original.min[axis]) * part.Scale[axis] > 0.5f ||
-                            (original.max[axis] - part.Bounds.max[axis]) * part.Scale[axis] > 0.5f)
+                        if ((part.Bounds.min[axis] - combinedBounds.min[axis]) * part.Scale[axis] > MaximumFaceGrowth ||
+                            (combinedBounds.max[axis] - part.Bounds.max[axis]) * part.Scale[axis] > MaximumFaceGrowth)
                         {
                             unsupported = true;
                             UnityEngine.Object.Destroy(combined);

@@ -37,17 +37,17 @@ namespace CameraCull
       }
 
       Point extents = maximum - minimum;
-      double exponent = Math.Max(extents.X, Math.Max(extents.Y, extents.Z));
-      if (exponent <= 0.0 || !Finite(exponent)) return false;
+      double scale = Math.Max(extents.X, Math.Max(extents.Y, extents.Z));
+      if (scale <= 0.0 || !Finite(scale)) return false;
 
       // Rounds the largest extent up to a power of two, so dividing by it is exact. For example,
       // 3.2 becomes 4, giving a normalised span of 0.8.
-      exponent = Math.Pow(2.0, Math.Ceiling(Math.Log(exponent, 2.0)));
+      scale = Math.Pow(2.0, Math.Ceiling(Math.Log(scale, 2.0)));
       // Relative float spacing at the largest coordinate, at 2^-23 per unit, never below 2^-17 and
-      // rounded up to a power of two. Coordinates of 12 with exponent 4 give 16/4·2^-23 = 2^-21,
+      // rounded up to a power of two. Coordinates of 12 with scale 4 give 16/4·2^-23 = 2^-21,
       // so 2^-17 applies.
       double mantissaPrecision = Math.Pow(2.0, Math.Ceiling(Math.Log(Math.Max(Math.Pow(2.0, -17.0),
-        (maximumComponent + exponent) / exponent / 8388608.0), 2.0)));
+        (maximumComponent + scale) / scale / 8388608.0), 2.0)));
       // Support planes are snapped outward to multiples of twelve grid steps. At the 2^-17 floor
       // this is about 9.2e-5 of the extent.
       double scaledAllowance = mantissaPrecision * 12.0;
@@ -55,16 +55,16 @@ namespace CameraCull
       // Snaps the centre onto the same grid, so the normalising shift is a whole number of grid
       // steps.
       center = new Point(
-        Math.Round(center.X / exponent / mantissaPrecision) * mantissaPrecision * exponent,
-        Math.Round(center.Y / exponent / mantissaPrecision) * mantissaPrecision * exponent,
-        Math.Round(center.Z / exponent / mantissaPrecision) * mantissaPrecision * exponent);
+        Math.Round(center.X / scale / mantissaPrecision) * mantissaPrecision * scale,
+        Math.Round(center.Y / scale / mantissaPrecision) * mantissaPrecision * scale,
+        Math.Round(center.Z / scale / mantissaPrecision) * mantissaPrecision * scale);
       var normalised = new Point[points.Length];
       for (int index = 0; index < points.Length; index++)
-        normalised[index] = (new Point(points[index]) - center) / exponent;
+        normalised[index] = (new Point(points[index]) - center) / scale;
 
       if (!HasVolume(normalised)) return false;
       double originPadding = Math.Max(SupportPadding,
-        (maximumComponent + exponent) * Math.Pow(2.0, -22.0) / exponent);
+        (maximumComponent + scale) * Math.Pow(2.0, -22.0) / scale);
       // Rejects points so far from the origin, relative to their size, that padding or snapping
       // would exceed 1% of the extent. Coordinates near 1e5 with a unit extent give an allowance
       // of 12·2^-6 and fail.
@@ -131,12 +131,12 @@ namespace CameraCull
         if (faceVertices.Count < 3) continue;
 
         faceCenter /= faceVertices.Count;
-        Point tangent0 = normal.Unit;
+        Point unitNormal = normal.Unit;
         // The reference axis is chosen well away from the normal so the cross product cannot
         // vanish.
-        Point reference = Math.Abs(tangent0.X) < 0.8 ? new Point(1.0, 0.0, 0.0) : new Point(0.0, 1.0, 0.0);
-        Point tangent1 = Point.Cross(reference, tangent0).Unit;
-        Point bitangent = Point.Cross(tangent0, tangent1);
+        Point reference = Math.Abs(unitNormal.X) < 0.8 ? new Point(1.0, 0.0, 0.0) : new Point(0.0, 1.0, 0.0);
+        Point tangent1 = Point.Cross(reference, unitNormal).Unit;
+        Point bitangent = Point.Cross(unitNormal, tangent1);
         Point capturedCenter = faceCenter;
         // Tangent, bitangent and normal form a right-handed frame. Sorting by angle therefore
         // orders the convex face counter-clockwise as seen from outside.
@@ -170,10 +170,10 @@ namespace CameraCull
       var converted = new Vector3[hull.Count];
       for (int index = 0; index < hull.Count; index++)
       {
-        Point vertex = center + hull[index] * exponent;
+        Point vertex = center + hull[index] * scale;
         converted[index] = new Vector3((float)vertex.X, (float)vertex.Y, (float)vertex.Z);
         if (!Finite(converted[index].X) || !Finite(converted[index].Y) || !Finite(converted[index].Z)) return false;
-        hull[index] = (new Point(converted[index]) - center) / exponent;
+        hull[index] = (new Point(converted[index]) - center) / scale;
       }
       // Every source point must lie on or behind each output triangle's plane, within 1e-9 of the
       // normalised extent. Rounding that cuts into the points fails the build.
