@@ -63,33 +63,33 @@ internal static class BowTrajectoryCompatibility
     {
         if (!installed || idleRendererWarmed)
             return;
-        var renderer = FindLoadedType("BowTrajectory.TrajectoryRenderer");
-        if (renderer == null)
+        var rendererType = FindLoadedType("BowTrajectory.TrajectoryRenderer");
+        if (rendererType == null)
             return;
         // Without a live renderer this returns before idleRendererWarmed is set, so a later call
         // tries again.
-        if (UnityEngine.Object.FindAnyObjectByType(renderer) is not Component instance) return;
+        if (UnityEngine.Object.FindAnyObjectByType(rendererType) is not Component instance) return;
         try
         {
-            var pointsField = renderer.GetField("_points", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-            var maxPointsField = CameraRuntimeAccess.Read(
+            var pointsField = rendererType.GetField("_points", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            var maxPointsEntry = CameraRuntimeAccess.Read(
                 FindLoadedType("BowTrajectory.BowTrajectoryPlugin")?.GetField("MaxPoints", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic),
                 null) as ConfigEntry<int>;
             // MaxPoints outside 2..65536 is ignored. Otherwise _points is replaced only when its
             // length differs from MaxPoints.
-            if (pointsField?.FieldType == typeof(Vector3[]) && maxPointsField != null && maxPointsField.Value >= 2 && maxPointsField.Value <= 65536)
+            if (pointsField?.FieldType == typeof(Vector3[]) && maxPointsEntry != null && maxPointsEntry.Value >= 2 && maxPointsEntry.Value <= 65536)
             {
-                if (pointsField.GetValue(instance) is not Vector3[] points || points.Length != maxPointsField.Value)
+                if (pointsField.GetValue(instance) is not Vector3[] points || points.Length != maxPointsEntry.Value)
                 {
-                    points = new Vector3[maxPointsField.Value];
+                    points = new Vector3[maxPointsEntry.Value];
                     pointsField.SetValue(instance, points);
                 }
             }
-            foreach (var method in renderer.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            foreach (var method in rendererType.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 // Generic methods cannot be prepared without type arguments. Inherited methods are
                 // skipped so only the renderer's own code is compiled.
-                if (method.ContainsGenericParameters || method.DeclaringType != renderer)
+                if (method.ContainsGenericParameters || method.DeclaringType != rendererType)
                     continue;
                 if (method.Name == "ResolveLaunch" || method.Name == "Simulate" || method.Name == "FindAmmo" || method.Name == "IsAimingForPreview")
                 {
@@ -196,8 +196,7 @@ internal static class BowTrajectoryCompatibility
 
     private static Type FindLoadedType(string fullName)
     {
-        var assemblies = AppDomain.CurrentDomain.GetAssemblies();
-        foreach (var assembly in assemblies)
+        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
             try
             {
@@ -281,8 +280,8 @@ internal static class BowTrajectoryCompatibility
 
         // For non-bow weapons both values stay unscaled by draw: the template's full velocity and
         // the live attack's full velocity go to ReplaceBowVelocityContribution as they are.
-        var compensatedFullLaunch = templateFullLaunch;
-        var compensatedFullMinimum = fullLaunch;
+        var baseBowVelocity = templateFullLaunch;
+        var liveBowVelocity = fullLaunch;
         if (isBow)
         {
             // A draw-speed mod stores its custom curve on the ATTACK instance.
@@ -304,11 +303,11 @@ internal static class BowTrajectoryCompatibility
             var liveDrawValue = ammoAttack == null ? EvaluateDrawCurve(attackDrawCurve, drawProgress) : templateDrawValue;
             // Bow values are lerped at the draw value. For example, template min 2, full 50 and
             // draw value 0.5 give 26; live min 2, full 60 give 31.
-            compensatedFullLaunch = Mathf.Lerp(templateFullMinimum, templateFullLaunch, templateDrawValue);
-            compensatedFullMinimum = Mathf.Lerp(fullMinimum, fullLaunch, liveDrawValue);
+            baseBowVelocity = Mathf.Lerp(templateFullMinimum, templateFullLaunch, templateDrawValue);
+            liveBowVelocity = Mathf.Lerp(fullMinimum, fullLaunch, liveDrawValue);
         }
 
-        var correctedSpeed = BowTrajectoryMath.ReplaceBowVelocityContribution(previewSpeed, compensatedFullLaunch, compensatedFullMinimum);
+        var correctedSpeed = BowTrajectoryMath.ReplaceBowVelocityContribution(previewSpeed, baseBowVelocity, liveBowVelocity);
         // NaN, infinite or non-positive results are discarded, and the renderer's own speed
         // stands.
         if (float.IsNaN(correctedSpeed) || float.IsInfinity(correctedSpeed) || correctedSpeed <= 0f)

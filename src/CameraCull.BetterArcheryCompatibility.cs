@@ -404,8 +404,7 @@ namespace CameraCull
                     return;
                 }
 
-                object baseValue = zoomBaseFovField.GetValue(null);
-                if (!(baseValue is float baseFov) || baseFov <= 0f)
+                if (!(zoomBaseFovField.GetValue(null) is float baseFov) || baseFov <= 0f)
                 {
                     return;
                 }
@@ -483,8 +482,7 @@ namespace CameraCull
                 return null;
             }
 
-            BindingFlags members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            MethodInfo[] methods = hudType.GetMethods(members);
+            MethodInfo[] methods = hudType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             for (int index = 0; index < methods.Length; ++index)
             {
                 MethodInfo method = methods[index];
@@ -589,9 +587,9 @@ namespace CameraCull
                     {
                         return;
                     }
-                    PropertyInfo zoomEnabledGetter = zoomEnabledField.FieldType.GetProperty("Value");
-                    MethodInfo zoomEnabledMethod = zoomEnabledGetter?.GetGetMethod(true);
-                    if (zoomEnabledMethod == null || zoomEnabledGetter.PropertyType != typeof(bool))
+                    PropertyInfo zoomEnabledValueProperty = zoomEnabledField.FieldType.GetProperty("Value");
+                    MethodInfo zoomEnabledValueGetter = zoomEnabledValueProperty?.GetGetMethod(true);
+                    if (zoomEnabledValueGetter == null || zoomEnabledValueProperty.PropertyType != typeof(bool))
                     {
                         return;
                     }
@@ -649,7 +647,7 @@ namespace CameraCull
                             true);
                         ILGenerator enabledIl = enabledGetter.GetILGenerator();
                         enabledIl.Emit(OpCodes.Ldsfld, zoomEnabledField);
-                        enabledIl.Emit(OpCodes.Callvirt, zoomEnabledMethod);
+                        enabledIl.Emit(OpCodes.Callvirt, zoomEnabledValueGetter);
                         enabledIl.Emit(OpCodes.Ret);
                         readBowZoomEnabled = (Func<bool>)enabledGetter.CreateDelegate(typeof(Func<bool>));
                     }
@@ -666,7 +664,7 @@ namespace CameraCull
                         }
                         readBowZoomEnabled = () => {
                             object option = zoomEnabledField.GetValue(null);
-                            return option != null && (bool)zoomEnabledGetter.GetValue(option, null);
+                            return option != null && (bool)zoomEnabledValueProperty.GetValue(option, null);
                         };
                     }
                     return;

@@ -71,23 +71,23 @@ namespace CameraCull
 
             drawPercentage = Math.Max(0f, Math.Min(1f, drawPercentage));
             skillFactor = Math.Max(0f, Math.Min(1f, skillFactor));
-            float square = (float)Math.Sqrt(drawPercentage);
+            float drawRoot = (float)Math.Sqrt(drawPercentage);
             float requestedAccuracy =
-                projectileAccuracyMinimum + (projectileAccuracy - projectileAccuracyMinimum) * square;
+                projectileAccuracyMinimum + (projectileAccuracy - projectileAccuracyMinimum) * drawRoot;
             if (skillAccuracy)
             {
                 requestedAccuracy =
                     projectileAccuracyMinimum + (requestedAccuracy - projectileAccuracyMinimum) * skillFactor;
             }
 
-            float best = projectileAccuracyMinimum;
-            float worst = best - projectileAccuracy;
-            if (worst <= 0.0001f)
+            float widestSpread = projectileAccuracyMinimum;
+            float spreadRange = widestSpread - projectileAccuracy;
+            if (spreadRange <= 0.0001f)
             {
                 return 0f;
             }
 
-            return Math.Max(0f, Math.Min(1f, (best - requestedAccuracy) / worst));
+            return Math.Max(0f, Math.Min(1f, (widestSpread - requestedAccuracy) / spreadRange));
         }
 
         /// <summary>
@@ -132,9 +132,9 @@ namespace CameraCull
 
             // The sign of the 2D cross product picks which perpendicular of forward is closer to
             // the original direction.
-            float direction = cameraForwardZ * dirX - cameraForwardX * dirZ < 0f ? -1f : 1f;
-            float limitedHorizontalX = direction * cameraForwardZ;
-            float limitedHorizontalZ = -direction * cameraForwardX;
+            float sideSign = cameraForwardZ * dirX - cameraForwardX * dirZ < 0f ? -1f : 1f;
+            float limitedHorizontalX = sideSign * cameraForwardZ;
+            float limitedHorizontalZ = -sideSign * cameraForwardX;
             directionX = limitedHorizontalX * (float)horizontalLength;
             directionZ = limitedHorizontalZ * (float)horizontalLength;
 

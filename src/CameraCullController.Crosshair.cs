@@ -310,13 +310,13 @@ namespace CameraCull
             try
             {
                 // Cache the item's type and its shared-data sub-object keyed on type.
-                Type it = item.GetType();
+                Type itemRuntimeType = item.GetType();
                 // Member lookups are redone only when the item's runtime type changes. Clearing
                 // the cached shared type forces the shared-data members to be re-resolved as well.
-                if (crosshairCachedItemType != it)
+                if (crosshairCachedItemType != itemRuntimeType)
                 {
-                    crosshairCachedItemType = it;
-                    crosshairItemSharedMember = FindInstanceMember(it, "m_shared");
+                    crosshairCachedItemType = itemRuntimeType;
+                    crosshairItemSharedMember = FindInstanceMember(itemRuntimeType, "m_shared");
                     crosshairCachedSharedType = null;
                     crosshairSharedItemTypeMember = null;
                 }
@@ -796,7 +796,7 @@ namespace CameraCull
                 // and the primary mouse button.
                 attackHeld = crosshairAttackHoldGetter != null
                     ? crosshairAttackHoldGetter(player)
-                    : ReadMember(crosshairAttackHoldMember, player) is bool rpcDraw && rpcDraw;
+                    : ReadMember(crosshairAttackHoldMember, player) is bool attackHold && attackHold;
                 if (crosshairAttackButtonGetter != null)
                 {
                     attackHeld = attackHeld || crosshairAttackButtonGetter("Attack");

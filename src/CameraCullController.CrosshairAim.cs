@@ -472,13 +472,13 @@ namespace CameraCull
 
                 if (hasCameraTarget)
                 {
-                    Vector3 cameraRelativeTarget = cameraTarget - spawnPoint;
-                    if (cameraRelativeTarget.sqrMagnitude > 0.0001f)
+                    Vector3 spawnToTarget = cameraTarget - spawnPoint;
+                    if (spawnToTarget.sqrMagnitude > 0.0001f)
                     {
                         // Aims from the spawn point rather than the camera, limited to the
                         // camera's forward hemisphere. A ballistic solution replaces it when one
                         // exists.
-                        aimDirection = LimitAimDirectionToCameraForwardHemisphere(cameraRelativeTarget);
+                        aimDirection = LimitAimDirectionToCameraForwardHemisphere(spawnToTarget);
                         Vector3 ballisticDirection;
                         if (TryGetBallisticAimDirection(
                             attackInstance,
@@ -630,16 +630,16 @@ namespace CameraCull
                 null, new Type[] { typeof(bool) }, null);
             if (setVisible != null)
             {
-                DynamicMethod queryVisibility = new DynamicMethod(
+                DynamicMethod setCharacterVisible = new DynamicMethod(
                     "FirstPersonSetCharacterVisible", typeof(void),
                     new Type[] { typeof(object), typeof(bool) }, typeof(CameraCullController), true);
-                ILGenerator il = queryVisibility.GetILGenerator();
+                ILGenerator il = setCharacterVisible.GetILGenerator();
                 il.Emit(OpCodes.Ldarg_0);
                 il.Emit(OpCodes.Castclass, setVisible.DeclaringType);
                 il.Emit(OpCodes.Ldarg_1);
                 il.Emit(OpCodes.Call, setVisible);
                 il.Emit(OpCodes.Ret);
-                firstPersonSetVisible = (Action<object, bool>)queryVisibility.CreateDelegate(typeof(Action<object, bool>));
+                firstPersonSetVisible = (Action<object, bool>)setCharacterVisible.CreateDelegate(typeof(Action<object, bool>));
             }
             MethodInfo standingShip = FindZeroArgumentMethod(characterType, "GetStandingOnShip");
             // The return type must be a Component for the delegate's signature to hold.

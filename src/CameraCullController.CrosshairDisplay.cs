@@ -716,7 +716,7 @@ namespace CameraCull
                     return null;
                 }
 
-                string backend = Plugin.Instance != null
+                string pluginDirectory = Plugin.Instance != null
                     ? Path.GetDirectoryName(Plugin.Instance.Info.Location)
                     : null;
                 // Searched in order: the plugin's folder, its Crosshairs subfolder, the config
@@ -724,8 +724,8 @@ namespace CameraCull
                 // wins.
                 string[] candidates =
                 {
-                    string.IsNullOrEmpty(backend) ? null : Path.Combine(backend, fileName),
-                    string.IsNullOrEmpty(backend) ? null : Path.Combine(backend, "Crosshairs", fileName),
+                    string.IsNullOrEmpty(pluginDirectory) ? null : Path.Combine(pluginDirectory, fileName),
+                    string.IsNullOrEmpty(pluginDirectory) ? null : Path.Combine(pluginDirectory, "Crosshairs", fileName),
                     Path.Combine(BepInEx.Paths.ConfigPath, fileName),
                     Path.Combine(BepInEx.Paths.ConfigPath, "ImmersiveCameraEnhanced", "Crosshairs", fileName)
                 };

@@ -468,8 +468,7 @@ internal sealed partial class CameraCullController : MonoBehaviour
         if (Plugin.ShouldBlockCameraDistanceScrollWhileBuildingHammerEquipped || IsZoomInputHeld())
             return 0f;
 
-        float scroll = ReadCameraScroll();
-        return ScaleCameraScrollForConfiguredStep(scroll);
+        return ScaleCameraScrollForConfiguredStep(ReadCameraScroll());
     }
 
     internal float GetCameraScrollClampMagnitude()
@@ -535,9 +534,7 @@ internal sealed partial class CameraCullController : MonoBehaviour
         EnsureGameCameraReflection(cameraInstance.GetType());
         // The floor keeps the division in GetCameraScrollClampMagnitude finite when the field
         // reads zero.
-        float sensitivity = Mathf.Max(0.01f, ReadFloatField(gameCameraZoomSensitivityField, cameraInstance, 1f));
-
-        cameraZoomSensitivityCached = sensitivity;
+        cameraZoomSensitivityCached = Mathf.Max(0.01f, ReadFloatField(gameCameraZoomSensitivityField, cameraInstance, 1f));
         cameraZoomSensitivityInstance = cameraInstance;
         cameraZoomSensitivityFrame = Time.frameCount;
         return cameraZoomSensitivityCached;
@@ -672,8 +669,8 @@ internal sealed partial class CameraCullController : MonoBehaviour
             }
         }
 
-        float bowZoomMagnification = BetterArcheryCompatibility.TryGetBowZoomMagnification(out float bowPerk)
-            ? bowPerk
+        float bowZoomMagnification = BetterArcheryCompatibility.TryGetBowZoomMagnification(out float bowMagnification)
+            ? bowMagnification
             : 1f;
         float ownMagnification = cameraZoomActive ? cameraZoomMagnification : 1f;
         // Neither zoom is active, so the camera is returned to its unzoomed FOV.

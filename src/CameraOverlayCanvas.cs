@@ -181,9 +181,9 @@ namespace CameraCull
             // The arrow sits 4 px past the right edge of the centered text. Its width is 0 when no
             // arrow is shown.
             float width = distanceVisible && cut ? distance.preferredWidth : 0f;
-            Rect comparison = new Rect(rectangle.center.x + width * .5f + 4f, rectangle.y + 2f, 20f, rectangle.height);
-            SetText(indicator, cut && distanceVisible ? "\u2193" : null, comparison, new Color(.82f, .55f, .20f, .72f));
-            SetText(indicatorShadow, cut && distanceVisible ? "\u2193" : null, new Rect(comparison.x + 1f, comparison.y + 1f, comparison.width, comparison.height), new Color(.06f, .04f, .02f, .70f));
+            Rect arrowRect = new Rect(rectangle.center.x + width * .5f + 4f, rectangle.y + 2f, 20f, rectangle.height);
+            SetText(indicator, cut && distanceVisible ? "\u2193" : null, arrowRect, new Color(.82f, .55f, .20f, .72f));
+            SetText(indicatorShadow, cut && distanceVisible ? "\u2193" : null, new Rect(arrowRect.x + 1f, arrowRect.y + 1f, arrowRect.width, arrowRect.height), new Color(.06f, .04f, .02f, .70f));
             UpdateVisibility();
         }
 

@@ -1838,7 +1838,7 @@ namespace CameraCull
                     Debug("Local camera distance limits patched.");
                 }
 
-                System.Reflection.BindingFlags mouseFlags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+                System.Reflection.BindingFlags instanceMemberFlags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
                 MethodInfo worldToScreen = typeof(Camera).GetMethod("WorldToScreenPoint", new[] { typeof(Vector3) });
                 MethodInfo worldToViewport = typeof(Camera).GetMethod("WorldToViewportPoint", new[] { typeof(Vector3) });
                 // Harmony can only patch methods that have an IL body. For engine-native methods
@@ -1859,11 +1859,11 @@ namespace CameraCull
                             typeof(GameCameraPatch),
                             nameof(GameCameraPatch.PrefixZoomWorldToViewport))));
                 }
-                // mouseFlags is just the instance, public and non-public flag set. It is reused
-                // for lookups unrelated to mouse input.
+                // instanceMemberFlags is the instance, public and non-public flag set shared by
+                // the member lookups below.
                 MethodInfo updateNearClipping = cameraType.GetMethod(
                     "UpdateNearClipping",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     new[] { typeof(Vector3), typeof(Vector3), typeof(float) },
                     null);
@@ -1882,7 +1882,7 @@ namespace CameraCull
                 Type playerControllerType = AccessTools.TypeByName("PlayerController");
                 MethodInfo playerControllerLateUpdate = playerControllerType?.GetMethod(
                     "LateUpdate",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     Type.EmptyTypes,
                     null);
@@ -1918,7 +1918,7 @@ namespace CameraCull
                     {
                         // The first static method named GetLiquidLevel that returns float and
                         // takes three parameters wins. Parameter types are not checked.
-                        MethodInfo[] floatingMethods = floatingType.GetMethods(System.Reflection.BindingFlags.Static | mouseFlags);
+                        MethodInfo[] floatingMethods = floatingType.GetMethods(System.Reflection.BindingFlags.Static | instanceMemberFlags);
                         for (int index = 0; index < floatingMethods.Length; index++)
                         {
                             MethodInfo candidate = floatingMethods[index];
@@ -1947,7 +1947,7 @@ namespace CameraCull
                 // CollideRay2 owns engine collision/debug probes.
                 MethodInfo nativeCollision = cameraType.GetMethod(
                     "CollideRay2",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     new[] { typeof(Vector3), typeof(Vector3), typeof(Vector3).MakeByRefType() },
                     null);
@@ -1967,7 +1967,7 @@ namespace CameraCull
                 Type playerType = AccessTools.TypeByName("Player");
 
                 // A null Player type yields an empty list and goes to the "unavailable" branch.
-                List<MethodInfo> damageMethods = FindPlayerDamageMethods(playerType, mouseFlags);
+                List<MethodInfo> damageMethods = FindPlayerDamageMethods(playerType, instanceMemberFlags);
                 if (damageMethods.Count > 0)
                 {
                     MethodInfo damagePostfix = AccessTools.Method(typeof(GameCameraPatch), nameof(GameCameraPatch.PostfixPlayerDamaged));
@@ -1992,7 +1992,7 @@ namespace CameraCull
                     Debug("First-person roll direction patched.");
                 }
 
-                MethodInfo setMouseLook = playerType?.GetMethod("SetMouseLook", mouseFlags, null, new[] { typeof(Vector2) }, null);
+                MethodInfo setMouseLook = playerType?.GetMethod("SetMouseLook", instanceMemberFlags, null, new[] { typeof(Vector2) }, null);
                 if (setMouseLook != null)
                 {
                     MethodInfo mouseLookPrefix = AccessTools.Method(
@@ -2006,7 +2006,7 @@ namespace CameraCull
 
                 MethodInfo alwaysRotateCamera = playerType?.GetMethod(
                     "AlwaysRotateCamera",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     Type.EmptyTypes,
                     null);
@@ -2019,17 +2019,17 @@ namespace CameraCull
                             nameof(GameCameraPatch.PostfixFirstPersonCameraFacing))));
                 }
 
-                MethodInfo separateMovementRotation = AccessTools.TypeByName("ZSyncAnimation")
+                MethodInfo syncAnimationSetFloat = AccessTools.TypeByName("ZSyncAnimation")
                     ?.GetMethod(
                         "SetFloat",
-                        mouseFlags,
+                        instanceMemberFlags,
                         null,
                         new[] { typeof(int), typeof(float) },
                         null);
-                if (separateMovementRotation != null)
+                if (syncAnimationSetFloat != null)
                 {
                     harmony.Patch(
-                        separateMovementRotation,
+                        syncAnimationSetFloat,
                         transpiler: new HarmonyMethod(AccessTools.Method(
                             typeof(GameCameraPatch),
                             nameof(GameCameraPatch.TranspilerFirstPersonLocomotion))));
@@ -2037,7 +2037,7 @@ namespace CameraCull
 
                 MethodInfo setVisible = characterType?.GetMethod(
                     "SetVisible",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     new[] { typeof(bool) },
                     null);
@@ -2053,7 +2053,7 @@ namespace CameraCull
                 MethodInfo refreshEquipment = AccessTools.TypeByName("VisEquipment")
                     ?.GetMethod(
                         "UpdateLodgroup",
-                        mouseFlags,
+                        instanceMemberFlags,
                         null,
                         Type.EmptyTypes,
                         null);
@@ -2078,7 +2078,7 @@ namespace CameraCull
                 MethodInfo aimDirection = AccessTools.TypeByName("Humanoid")
                     ?.GetMethod(
                         "GetAimDir",
-                        mouseFlags,
+                        instanceMemberFlags,
                         null,
                         new[] { typeof(Vector3) },
                         null);
@@ -2093,7 +2093,7 @@ namespace CameraCull
                 Type attackType = AccessTools.TypeByName("Attack");
                 MethodInfo projectileSpawn = attackType?.GetMethod(
                     "GetProjectileSpawnPoint",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     new[] { typeof(Vector3).MakeByRefType(), typeof(Vector3).MakeByRefType() },
                     null);
@@ -2109,7 +2109,7 @@ namespace CameraCull
                     // added. The finalizer runs even when the burst throws.
                     MethodInfo fireProjectileBurst = attackType?.GetMethod(
                         "FireProjectileBurst",
-                        mouseFlags,
+                        instanceMemberFlags,
                         null,
                         Type.EmptyTypes,
                         null);
@@ -2144,7 +2144,7 @@ namespace CameraCull
                 // gets its own prefix.
                 MethodInfo rayPoint = cameraType.GetMethod(
                     "RayTestPoint",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     new[] { typeof(Vector3), typeof(Vector3), typeof(float), typeof(Vector3).MakeByRefType() },
                     null);
@@ -2157,7 +2157,7 @@ namespace CameraCull
 
                 MethodInfo rayPointFloat = cameraType.GetMethod(
                     "RayTestPoint",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     new[] { typeof(Vector3), typeof(Vector3), typeof(Vector3), typeof(float), typeof(float).MakeByRefType() },
                     null);
@@ -2169,7 +2169,7 @@ namespace CameraCull
 
                 MethodInfo rayTest = cameraType.GetMethod(
                     "RayTest",
-                    mouseFlags,
+                    instanceMemberFlags,
                     null,
                     new[] { typeof(Vector3), typeof(Vector3), typeof(float) },
                     null);
