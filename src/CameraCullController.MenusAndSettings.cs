@@ -303,7 +303,7 @@ namespace CameraCull
 
         void EnsureTokenCache()
         {
-            const string vegetation = "tree,beech,birch,oak,pine,fir,ash,juniper,yggdrasil,stubbe,stump,treestump,tree_stump,ashlandstump,swamptree,sapling,bush,shrub,berry,raspberry,blueberry,cloudberry,mushroom,thistle,dandelion,grass,plant,fern,reed,vine,root,trunk,branch,treelog,treebase,foliage,leaf,leaves,flax,barley,carrot,turnip,onion,guck,gucksack";
+            const string vegetation = Plugin.VegetationNameTokens;
             // Both sources are constants, so each list is split on the first call only. The
             // ordinal compare then always succeeds.
             if (!string.Equals(tokenSource, vegetation, StringComparison.Ordinal))
@@ -312,7 +312,7 @@ namespace CameraCull
                 vegetationTokens = SplitTokens(vegetation);
             }
 
-            const string protectedObjects = "terrain,water,ocean,seafloor,sky,sun,moon,fog,minimap,map,loading,menu,ui,hud,player,character,creature,enemy,boss,vfx,particle,smoke,projectile,itemdrop,pickup,portal,rock,stone,boulder,ore,oredeposit,flint";
+            const string protectedObjects = Plugin.ProtectedNameTokens;
             if (!string.Equals(protectedTokenSource, protectedObjects, StringComparison.Ordinal))
             {
                 protectedTokenSource = protectedObjects;
@@ -682,9 +682,9 @@ namespace CameraCull
             // spend a perceptible chunk of the render thread compiling unrelated game/UI
             // paths and is therefore avoided.
             string[] methodNames = { "PrepareGameCameraUpdate", "ApplyConfiguredCameraLimits", "ApplyFirstPersonCameraMode", "ConstrainCameraWithCustomCylinder", "FindCameraCylinderSafeDistance", "ComputeCrosshairAimDirectionCore", "TryGetLiveBowProjectilePhysics", "TryAdjustBowTrajectoryPreviewDirection" };
-            for (int name = 0; name < methodNames.Length; ++name)
+            for (int index = 0; index < methodNames.Length; ++index)
             {
-                string targetName = methodNames[name];
+                string targetName = methodNames[index];
                 try
                 {
                     // Every non-generic overload with a listed name is prepared. A name with no

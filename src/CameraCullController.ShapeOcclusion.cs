@@ -95,8 +95,7 @@ internal sealed partial class CameraCullController : MonoBehaviour
         }
 
         string hierarchyName = HierarchyName(renderer.transform);
-        bool youngTree = IsYoungTreeRenderer(renderer);
-        if (youngTree)
+        if (IsYoungTreeRenderer(renderer))
         {
             smallVegetationClassification[renderer] = false;
             return false;
@@ -741,10 +740,10 @@ internal sealed partial class CameraCullController : MonoBehaviour
             }
             if (leafOnlyShadowObjects.TryGetValue(
                 renderer,
-                out GameObject shadowProxy2
-            ) && shadowProxy2)
+                out GameObject shadowProxy
+            ) && shadowProxy)
             {
-                Renderer proxyRenderer = shadowProxy2
+                Renderer proxyRenderer = shadowProxy
                     .GetComponent<Renderer>();
                 if (proxyRenderer)
                 {

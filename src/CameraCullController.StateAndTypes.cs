@@ -407,7 +407,7 @@ namespace CameraCull
             /// </summary>
             internal readonly float QueryInterval = Plugin.CylinderCheckInterval != null
                 ? Mathf.Clamp(Plugin.CylinderCheckInterval.Value, 0.05f, 2f)
-                : 0.6f;
+                : DefaultShapeQueryInterval;
 
             /// <summary>
             /// Clamped to 0–2, so a value of 0 is allowed here, unlike the query interval.

@@ -48,7 +48,7 @@ namespace CameraCull
 
             Vector3 playerPosition = player ? player.position : Vector3.zero;
             // Squared distance avoids a square root: 48 * 48 = 2304.
-            float probeDistanceSqr = 48f * 48f;
+            float probeDistanceSqr = YoungTreeProbeRange * YoungTreeProbeRange;
             int desiredCount = 0;
             foreach (KeyValuePair<Transform, Bounds> item in youngTreeProbeBounds)
             {
@@ -97,10 +97,10 @@ namespace CameraCull
                 Bounds bounds = item.Value;
                 // Radius is half the wider horizontal size, tripled, then clamped to 0.24..4. For
                 // example, a 0.5 wide tree gives 0.75, 0.1 gives 0.24, and 4 gives 4.
-                float attachedRadius = Mathf.Clamp(Mathf.Max(bounds.size.x, bounds.size.z) * 0.5f * 3f, 0.24f, 4f);
+                float attachedRadius = Mathf.Clamp(Mathf.Max(bounds.size.x, bounds.size.z) * 0.5f * YoungTreeProbeRadiusMultiplier, 0.24f, YoungTreeProbeMaxRadius);
                 // Height is at least 6 and always exceeds the diameter, so the capsule keeps a
                 // cylindrical middle. For example, radius 4 gives 8.01.
-                float height = Mathf.Max(6f, attachedRadius * 2f + 0.01f);
+                float height = Mathf.Max(YoungTreeProbeHeight, attachedRadius * 2f + 0.01f);
                 Vector3 position = bounds.center;
                 // Anchors the capsule's base at the bottom of the tree's bounds so it reaches
                 // upward from the ground.
@@ -674,7 +674,7 @@ namespace CameraCull
                 Bounds bounds = renderer ? renderer.bounds : (default);
                 if (renderer)
                 {
-                    bounds.Expand(0.2f);
+                    bounds.Expand(OccluderExitPadding);
                 }
                 bool vegetation = renderer && IsVegetationRenderer(renderer);
                 // Double negative: the condition holds when the renderer still qualifies (alive,
@@ -761,9 +761,9 @@ namespace CameraCull
             // Box counterpart of the capsule probe: width is 3x clamped to 0.48..8 (the capsule's
             // diameter range), and height is at least 6 with the bottom kept at the collider's
             // base. For example, a 1x1 collider gives a 3 by 6 by 3 box.
-            size.y = Mathf.Max(6f, Mathf.Max(source.size.x, source.size.z) + 0.01f);
-            size.x = Mathf.Min(8f, Mathf.Max(0.48f, source.size.x * 3f));
-            size.z = Mathf.Min(8f, Mathf.Max(0.48f, source.size.z * 3f));
+            size.y = Mathf.Max(YoungTreeProbeHeight, Mathf.Max(source.size.x, source.size.z) + 0.01f);
+            size.x = Mathf.Min(8f, Mathf.Max(0.48f, source.size.x * YoungTreeProbeRadiusMultiplier));
+            size.z = Mathf.Min(8f, Mathf.Max(0.48f, source.size.z * YoungTreeProbeRadiusMultiplier));
             Vector3 center = probe.center;
             center.y = source.min.y + size.y * 0.5f;
             probe.center = center;
