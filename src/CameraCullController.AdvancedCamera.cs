@@ -292,7 +292,7 @@ namespace CameraCull
 
         private bool HasCameraCollisionSphereOverlapCore(Vector3 position, float radius)
         {
-            int mask = -1;
+            int mask = Plugin.CameraCollisionMask;
             int count = Physics.OverlapSphereNonAlloc(position, radius, cameraCollisionOverlap,
                 mask, QueryTriggerInteraction.Ignore);
             Collider[] overlaps = cameraCollisionOverlap;
@@ -454,8 +454,8 @@ namespace CameraCull
             advancedCameraContactOrbitAnchor = offsetedEyePosition;
             advancedCameraContactOrbitLimit = configuredDistance;
 
-            Vector3 horizontalForward = cameraRotation * Vector3.forward;
-            Vector3 orbitDirection = new Vector3(horizontalForward.x, 0f, horizontalForward.z);
+            Vector3 cameraForward = cameraRotation * Vector3.forward;
+            Vector3 orbitDirection = new Vector3(cameraForward.x, 0f, cameraForward.z);
             if (orbitDirection.sqrMagnitude < 0.0001f)
             {
                 orbitDirection = eyeTransform.forward;
@@ -475,7 +475,7 @@ namespace CameraCull
             // stays the full distance. Example: distance 2, looking down with forward.y = -0.5,
             // 60% freedom gives a camera 0.6 above the eye.
             requestedPosition.y = offsetedEyePosition.y
-                - horizontalForward.y * configuredDistance * heightFreedomPercent;
+                - cameraForward.y * configuredDistance * heightFreedomPercent;
 
             bool hasHeightClearance = Plugin.EnableAdvancedCameraHeightClearance != null
                 && Plugin.EnableAdvancedCameraHeightClearance.Value;
@@ -536,7 +536,7 @@ namespace CameraCull
             }
 
             Vector3 normalizedDirection = direction.normalized;
-            int mask = -1;
+            int mask = Plugin.CameraCollisionMask;
             int hitCount = probeRadius > 0.001f
                 ? Physics.SphereCastNonAlloc(origin, probeRadius, normalizedDirection,
                     advancedCameraHits, maxDistance, mask, QueryTriggerInteraction.Ignore)

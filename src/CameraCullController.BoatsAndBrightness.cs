@@ -21,7 +21,7 @@ namespace CameraCull
                 position,
                 radius,
                 advancedCameraOverlap,
-                -1,
+                Plugin.CameraCollisionMask,
                 QueryTriggerInteraction.Ignore);
             Vector3 correction = Vector3.zero;
 
@@ -178,7 +178,7 @@ namespace CameraCull
                 position,
                 radius,
                 advancedCameraOverlap,
-                -1,
+                Plugin.CameraCollisionMask,
                 QueryTriggerInteraction.Ignore);
             for (int index = 0; index < colliderCount; index++)
             {
@@ -765,8 +765,7 @@ namespace CameraCull
             RenderSettings.ambientLight = adjustedAmbient;
             if (darkSurroundings)
             {
-                Color adjustedFog = AdjustBrightnessColor(RenderSettings.fogColor, cavernBrightness * 0.8f);
-                RenderSettings.fogColor = adjustedFog;
+                RenderSettings.fogColor = AdjustBrightnessColor(RenderSettings.fogColor, cavernBrightness * 0.8f);
                 object sunFogValue = environmentSunFogColorField?.GetValue(environmentManager);
                 if (sunFogValue is Color sunFog)
                 {

@@ -44,7 +44,7 @@ namespace CameraCull
                     firstPersonMinimumDistanceOverrideApplied = true;
                 }
 
-                WriteFloatField(gameCameraMinDistanceField, gameCameraInstance, 0.5f);
+                WriteFloatField(gameCameraMinDistanceField, gameCameraInstance, FirstPersonMinimumCameraDistance);
                 return;
             }
 
@@ -294,7 +294,7 @@ namespace CameraCull
                 // The path must stay clear for 0.2 s before the first outward step. The timer is
                 // kept after a step, so later steps follow every call until contact resets it.
                 if (collisionDistanceClearStartedAt < 0f) collisionDistanceClearStartedAt = now;
-                if (now - collisionDistanceClearStartedAt < 0.2f) return safeDistance;
+                if (now - collisionDistanceClearStartedAt < CollisionDistanceClearDelay) return safeDistance;
 
                 WriteFloatField(gameCameraDistanceField, gameCameraInstance, testedDistance);
                 collisionDistanceLastWritten = testedDistance;
@@ -314,7 +314,7 @@ namespace CameraCull
             if (!hasRequestedContact || requestedDistance <= 0.02f)
             {
                 // Pending contact expires when no contact has been seen for more than 0.2 s.
-                if (collisionDistancePending && now - collisionDistancePendingLastContactAt > 0.2f)
+                if (collisionDistancePending && now - collisionDistancePendingLastContactAt > CollisionDistancePendingGrace)
                 {
                     ResetCollisionDistancePending();
                 }
@@ -325,14 +325,14 @@ namespace CameraCull
 
             if (safeDistance >= desired - 0.005f)
             {
-                if (collisionDistancePending && now - collisionDistancePendingLastContactAt > 0.2f)
+                if (collisionDistancePending && now - collisionDistancePendingLastContactAt > CollisionDistancePendingGrace)
                 {
                     ResetCollisionDistancePending();
                 }
                 return safeDistance;
             }
 
-            float adaptiveReduction;
+            float adaptiveCut;
             if (!CameraCollisionPolicy.TryChooseCut(
                     desired,
                     safeDistance,
@@ -340,9 +340,9 @@ namespace CameraCull
                     configuredNow,
                     minimumPercent,
                     minimumAbsoluteReduction,
-                    out adaptiveReduction))
+                    out adaptiveCut))
             {
-                if (collisionDistancePending && now - collisionDistancePendingLastContactAt > 0.2f)
+                if (collisionDistancePending && now - collisionDistancePendingLastContactAt > CollisionDistancePendingGrace)
                 {
                     ResetCollisionDistancePending();
                 }
@@ -366,7 +366,7 @@ namespace CameraCull
                 float observedMaximum = Mathf.Max(collisionDistancePendingMaximumSafeDistance, safeDistance);
                 // A spread above 5 m restarts the window at this frame. Example: safe distances
                 // 3.0 then 8.5 give a spread of 5.5, so the 2 s wait begins again.
-                if (observedMaximum - observedMinimum > 5f)
+                if (observedMaximum - observedMinimum > CollisionDistanceStableRange)
                 {
                     // Camera-side contact can move by motion and lag. Require a stable cluster long enough to ignore it.
                     collisionDistancePendingStartedAt = now;
@@ -383,7 +383,7 @@ namespace CameraCull
             }
             collisionDistancePendingLastContactAt = now;
 
-            if (now - collisionDistancePendingStartedAt < 2f)
+            if (now - collisionDistancePendingStartedAt < CollisionDistanceCommitDelay)
             {
                 return safeDistance;
             }
@@ -392,8 +392,8 @@ namespace CameraCull
             // The commit uses the shortest safe distance seen during the window, so the new zoom
             // clears the closest contact.
             float pendingSafeDistance = collisionDistancePendingMinimumSafeDistance;
-            float pendingReduction;
-            if (!CameraCollisionPolicy.TryChooseCut(pendingDesired, pendingSafeDistance, minimum, configuredNow, minimumPercent, minimumAbsoluteReduction, out pendingReduction))
+            float pendingCut;
+            if (!CameraCollisionPolicy.TryChooseCut(pendingDesired, pendingSafeDistance, minimum, configuredNow, minimumPercent, minimumAbsoluteReduction, out pendingCut))
             {
                 ResetCollisionDistancePending();
                 return safeDistance;
@@ -406,17 +406,17 @@ namespace CameraCull
             collisionDistanceReductionInstance = null;
             collisionDistanceRestoreTarget = 0f;
             collisionDistanceClearStartedAt = -1f;
-            WriteFloatField(gameCameraDistanceField, gameCameraInstance, pendingReduction);
+            WriteFloatField(gameCameraDistanceField, gameCameraInstance, pendingCut);
             collisionDistanceLastWritten = 0f;
             cameraDistanceStateInstance = gameCameraInstance;
-            cameraDistanceSmoothed = pendingReduction;
-            cameraDistanceTarget = pendingReduction;
+            cameraDistanceSmoothed = pendingCut;
+            cameraDistanceTarget = pendingCut;
             cameraDistanceStateReady = true;
-            savedThirdPersonDistance = pendingReduction;
+            savedThirdPersonDistance = pendingCut;
             ResetCollisionDistancePending();
-            distanceHud.ShowCollisionDistanceCut(pendingReduction);
-            Plugin.Debug("Custom camera collision cut committed as the new zoom baseline: selected=" + pendingDesired.ToString("0.00", CultureInfo.InvariantCulture) + " m, shortest-safe=" + pendingSafeDistance.ToString("0.00", CultureInfo.InvariantCulture) + " m, new-target=" + pendingReduction.ToString("0.00", CultureInfo.InvariantCulture) + " m, minimum-target=" + CameraCollisionPolicy.MinimumCutDistance(configuredNow, minimumPercent, minimum).ToString("0.00", CultureInfo.InvariantCulture) + " m.");
-            return Mathf.Min(safeDistance, pendingReduction);
+            distanceHud.ShowCollisionDistanceCut(pendingCut);
+            Plugin.Debug("Custom camera collision cut committed as the new zoom baseline: selected=" + pendingDesired.ToString("0.00", CultureInfo.InvariantCulture) + " m, shortest-safe=" + pendingSafeDistance.ToString("0.00", CultureInfo.InvariantCulture) + " m, new-target=" + pendingCut.ToString("0.00", CultureInfo.InvariantCulture) + " m, minimum-target=" + CameraCollisionPolicy.MinimumCutDistance(configuredNow, minimumPercent, minimum).ToString("0.00", CultureInfo.InvariantCulture) + " m.");
+            return Mathf.Min(safeDistance, pendingCut);
         }
 
         private void ResetCollisionDistancePending()
@@ -737,13 +737,13 @@ namespace CameraCull
                 }
             }
 
-            Vector3 weaponDirection;
+            Vector3 hitDirection;
             // 0.0025 is 0.05 m squared. Each source is tried only while no usable direction
             // exists: attacker, reversed hit direction, hit point, then behind the player.
-            if (incomingDirection.sqrMagnitude < 0.0025f && CameraRuntimeAccess.TryValue<Vector3>(damageDirectionMember, hitData, out weaponDirection))
+            if (incomingDirection.sqrMagnitude < 0.0025f && CameraRuntimeAccess.TryValue<Vector3>(damageDirectionMember, hitData, out hitDirection))
             {
                 // Negated so the arrow points back toward where the hit came from.
-                incomingDirection = -weaponDirection;
+                incomingDirection = -hitDirection;
                 sourceDescription = "HitData.m_dir";
             }
 

@@ -310,9 +310,9 @@ namespace CameraCull
             }
 
             // An explicit pillar name counts only when the collider also has a pillar shape.
-            bool shapeMatchesTokenOnlyFixture = ContainsAny(hierarchyName, explicitPillarTokens)
+            bool isExplicitPillar = ContainsAny(hierarchyName, explicitPillarTokens)
                 && IsExplicitPillarShape(collider.bounds);
-            if (shapeMatchesTokenOnlyFixture)
+            if (isExplicitPillar)
             {
                 housePillarColliderClassification[collider] = true;
                 return true;
@@ -980,12 +980,12 @@ namespace CameraCull
             }
 
             float localClosestDistance = (low + high) * 0.5f;
-            float unusedClosestSquared = GetReducedColliderDistanceSquared(
+            float closestDistanceSquared = GetReducedColliderDistanceSquared(
                 collider, origin + direction * localClosestDistance, localCenter, retainedScale);
             // The 0.0001 slack on the squared distance lets a grazing nearest approach still count
             // as contact.
             float acceptedDistanceSquared = localRadiusSquared + 0.0001f;
-            if (unusedClosestSquared > acceptedDistanceSquared)
+            if (closestDistanceSquared > acceptedDistanceSquared)
             {
                 return false;
             }
@@ -1232,12 +1232,12 @@ namespace CameraCull
         /// </summary>
         private static Vector3 TransformPointWithColliderReduction(
             Collider collider,
-            Vector3 localPoint,
+            Vector3 worldPoint,
             Vector3 localCenter,
             Vector3 retainedScale)
         {
             Transform transform = collider.transform;
-            Vector3 localReducedPoint = transform.InverseTransformPoint(localPoint);
+            Vector3 localReducedPoint = transform.InverseTransformPoint(worldPoint);
             localReducedPoint = localCenter
                                 + Vector3.Scale(localReducedPoint - localCenter, retainedScale);
             return transform.TransformPoint(localReducedPoint);

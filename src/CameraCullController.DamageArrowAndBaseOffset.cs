@@ -615,10 +615,10 @@ namespace CameraCull
             Vector3 directionToCamera = cameraPosition - pivotEyePosition;
             // With the advanced ceiling active the camera's height is kept, and it is constrained
             // only horizontally.
-            bool ceilingSafeturnover = advancedCeilingActive;
+            bool keepCameraHeight = advancedCeilingActive;
             // With the advanced ceiling active, keep the camera's height and
             // constrain it only horizontally.
-            if (ceilingSafeturnover)
+            if (keepCameraHeight)
             {
                 directionToCamera.y = 0f;
                 pivotEyePosition.y = cameraPosition.y;
@@ -657,7 +657,7 @@ namespace CameraCull
             {
                 float candidateDistance = Mathf.Max(0f, referenceLimitedDistance - step * 0.05f);
                 Vector3 candidate = pivotEyePosition + cameraDirection * candidateDistance;
-                if (ceilingSafeturnover)
+                if (keepCameraHeight)
                     candidate.y = cameraPosition.y;
                 if (HasCameraCollisionSphereOverlap(candidate, cameraCylinderRadius))
                     continue;
@@ -675,7 +675,7 @@ namespace CameraCull
                 {
                     float candidateDistance = cameraDistance * (1f - step / 32f);
                     Vector3 candidate = pivotEyePosition + cameraDirection * candidateDistance;
-                    if (ceilingSafeturnover)
+                    if (keepCameraHeight)
                         candidate.y = cameraPosition.y;
                     if (HasCameraCollisionSphereOverlap(candidate, cameraCylinderRadius))
                         continue;
@@ -708,12 +708,12 @@ namespace CameraCull
                 return false;
 
             // A mask with every bit set hits all layers.
-            int originalCameraLayerMask = unchecked((int)0xFFFFFFFF);
+            int collisionMask = Plugin.CameraCollisionMask;
             Vector3 normalizedDirection = direction.normalized;
             Vector3 rayEnd = origin + normalizedDirection * distance;
             int hitCount = Physics.RaycastNonAlloc(
                 rayEnd, -normalizedDirection, outdoorVerticalCenterlineHits,
-                distance, originalCameraLayerMask,
+                distance, collisionMask,
                 QueryTriggerInteraction.Ignore);
             float nearestEntry = Mathf.Infinity;
             Collider nearestCollider = null;
@@ -766,14 +766,14 @@ namespace CameraCull
                 IsLocalPlayerOnBoat(), true);
             // Reads gameCameraDistanceField, falling back to the configured distance, and clamps
             // it to [0.5, configured distance].
-            float currentPitch = Mathf.Clamp(ReadFloatField(
+            float currentDistance = Mathf.Clamp(ReadFloatField(
                 gameCameraDistanceField, gameCameraInstance,
                 configuredDistance), 0.5f, configuredDistance);
             Vector3 forward = cameraRotation * Vector3.forward;
             if (forward.sqrMagnitude < 0.0001f)
                 return;
 
-            Vector3 pitchedCameraPosition = cameraPivotEye - forward.normalized * currentPitch;
+            Vector3 pitchedCameraPosition = cameraPivotEye - forward.normalized * currentDistance;
             // Removing the base offset gives the unshifted pivot; the correction is measured
             // horizontally from it.
             Vector3 originalPivotEye = cameraPivotEye - GetConfiguredCameraBaseOffset();
@@ -784,9 +784,8 @@ namespace CameraCull
                 return;
 
             // The wall probe runs at the height where the camera ends up.
-            float lateralClampedHeight = pitchedCameraPosition.y;
             Vector3 lateralClampAxis = new Vector3(
-                originalPivotEye.x, lateralClampedHeight, originalPivotEye.z);
+                originalPivotEye.x, pitchedCameraPosition.y, originalPivotEye.z);
             Vector3 constrainedCameraPosition = pitchedCameraPosition;
             if (TryFindNearestCameraWall(
                     lateralClampAxis, correctionDirection, correctionDistance,
@@ -927,7 +926,7 @@ namespace CameraCull
             // The minimum is at least 3 and at least 0.2 above the game's minimum. Example: a game
             // minimum of 1 gives 1.2, raised to 3.
             float minimumDistance = ReadFloatField(gameCameraMinDistanceField, gameCameraInstance, 0f) + 0.2f;
-            minimumDistance = Mathf.Max(minimumDistance, 3f);
+            minimumDistance = Mathf.Max(minimumDistance, CollisionDistanceMinimumTargetDistance);
             float currentDistance = Mathf.Max(minimumDistance,
                 GetConfiguredCameraDistance(IsLocalPlayerOnBoat(), true));
             float effectiveDistance = ReadFloatField(gameCameraDistanceField, gameCameraInstance, currentDistance);

@@ -603,7 +603,7 @@ namespace CameraCull
             }
 
             Vector3 center = (start + end) * 0.5f;
-            float domeDepth = radius * 2f;
+            float diameter = radius * 2f;
             // The first dimension, 7, must match the seven rings drawn at segments 0..6 below.
             Vector3[,] points = new Vector3[7, profile.Count];
             for (int segment = 0; segment <= 6; segment++)
@@ -615,7 +615,7 @@ namespace CameraCull
                 {
                     // The profile is scaled by twice the radius and then by the width factor at
                     // this position along the length.
-                    Vector2 section = profile[vertex] * (domeDepth * widthScale);
+                    Vector2 section = profile[vertex] * (diameter * widthScale);
                     points[segment, vertex] = center + rotation * new Vector3(section.x, y, section.y);
                 }
             }

@@ -33,7 +33,7 @@ namespace CameraCull
             {
                 // Compare only against surfaces of this exact collider.
                 int count = QueryCameraSurfaces(origin, direction, length, radius,
-                    cameraSurfaceContactHits, -1, out RaycastHit[] contacts);
+                    cameraSurfaceContactHits, Plugin.CameraCollisionMask, out RaycastHit[] contacts);
                 // On a non-convex surface, any hit on this same collider more than 0.001 along the
                 // path means the surface is still ahead, so the contact is not departing.
                 for (int index = 0; index < count; index++)
@@ -87,18 +87,18 @@ namespace CameraCull
         /// </summary>
         private float ConstrainAdvancedHeightByFreeSpace(Vector3 requested, Vector3 eye, float requestedHeight)
         {
-            float upper = Mathf.Max(FindAdvancedHeightBoundary(requested, eye.y, true),
+            float floorHeight = Mathf.Max(FindAdvancedHeightBoundary(requested, eye.y, true),
                 FindAdvancedHeightBoundary(eye, eye.y, true));
-            float lower = Mathf.Min(FindAdvancedHeightBoundary(requested, eye.y, false),
+            float ceilingHeight = Mathf.Min(FindAdvancedHeightBoundary(requested, eye.y, false),
                 FindAdvancedHeightBoundary(eye, eye.y, false));
-            return AdvancedCameraHeightSpace.Clamp(requestedHeight, eye.y, upper, lower, 0.2f);
+            return AdvancedCameraHeightSpace.Clamp(requestedHeight, eye.y, floorHeight, ceilingHeight, 0.2f);
         }
 
         private float FindAdvancedHeightBoundary(Vector3 position, float referenceHeight, bool floor)
         {
             float now = Time.unscaledTime;
-            int collisionMask = -1;
-            const float horizontalTolerance = 0.02f;
+            int collisionMask = Plugin.CameraCollisionMask;
+            const float horizontalTolerance = AdvancedHeightBoundaryCachePositionTolerance;
             float horizontalToleranceSquared = horizontalTolerance * horizontalTolerance;
 
             // An entry is reused only when it matches the same floor or ceiling kind and the same
@@ -109,7 +109,7 @@ namespace CameraCull
                 AdvancedHeightBoundaryCacheEntry entry = advancedHeightBoundaryCache[i];
                 if (!entry.Valid || entry.ExpiresAt < now || entry.Floor != floor ||
                     entry.CollisionMask != collisionMask ||
-                    Mathf.Abs(entry.ReferenceHeight - referenceHeight) > 0.02f)
+                    Mathf.Abs(entry.ReferenceHeight - referenceHeight) > AdvancedHeightBoundaryCacheHeightTolerance)
                 {
                     continue;
                 }
@@ -184,7 +184,7 @@ namespace CameraCull
                 Z = position.z,
                 ReferenceHeight = referenceHeight,
                 Height = bestHeight,
-                ExpiresAt = now + 0.05f,
+                ExpiresAt = now + AdvancedHeightBoundaryCacheLifetime,
                 CollisionMask = collisionMask,
                 Floor = floor,
                 Valid = true

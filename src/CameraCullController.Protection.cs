@@ -321,16 +321,16 @@ namespace CameraCull
 
                 float ownerProbeRadius = radius;
                 // A slightly wider probe keeps an existing contact held while the camera sits near the surface.
-                float onTargetWaterRadius = Mathf.Clamp(radius * 0.15f, CameraLensSkin, 0.3f);
+                float contactHoldMargin = Mathf.Clamp(radius * 0.15f, CameraLensSkin, 0.3f);
 
-                bool stableContactClear = false;
+                bool widenedProbeStillBlocked = false;
                 Collider latchedBlocker = null;
                 if (wasCollidingLastFrame)
                 {
-                    // stableContactClear is set true here when the widened probe still finds a
+                    // widenedProbeStillBlocked is set true here when the widened probe still finds a
                     // blocker. That keeps the clear timer off and counts as contact for Select
                     // below.
-                    if ((stableContactClear = HasCameraCylinderBlockingOverlap(requestedStart, requestedEnd, radius + onTargetWaterRadius, camera, out latchedBlocker)))
+                    if ((widenedProbeStillBlocked = HasCameraCylinderBlockingOverlap(requestedStart, requestedEnd, radius + contactHoldMargin, camera, out latchedBlocker)))
                     {
                         cameraCylinderClearStartedAt = -1f;
                         if (latchedBlocker) cameraCylinderLatchedBlocker = latchedBlocker;
@@ -338,20 +338,20 @@ namespace CameraCull
 
                     // The clear timer starts on the first frame the widened probe finds nothing
                     // and keeps that start time while it stays clear; -1 means not running.
-                    if (!stableContactClear && cameraCylinderClearStartedAt < 0f)
+                    if (!widenedProbeStillBlocked && cameraCylinderClearStartedAt < 0f)
                     {
                         cameraCylinderClearStartedAt = Time.unscaledTime;
                     }
                 }
 
                 float requestedSafeDistance = cameraDistance;
-                bool wasColliding = HasCameraCylinderBlockingOverlap(requestedStart, requestedEnd, ownerProbeRadius, camera, out Collider blocker);
-                if (wasColliding)
+                bool requestedBlocked = HasCameraCylinderBlockingOverlap(requestedStart, requestedEnd, ownerProbeRadius, camera, out Collider blocker);
+                if (requestedBlocked)
                 {
                     cameraCylinderClearStartedAt = -1f;
                 }
 
-                if (wasColliding)
+                if (requestedBlocked)
                 {
                     requestedSafeDistance = FindCameraCylinderSafeDistance(
                         eyePosition,
@@ -367,8 +367,8 @@ namespace CameraCull
                 Vector3 ownerCylinderCharacterTip;
                 // Select receives the rendered player position when the local player is found,
                 // otherwise the character-side anchor.
-                bool localFallTransitionCanUseRenderedTop = TryGetLocalPlayer(out Transform ownerCylinderPlayer);
-                ownerCylinderCharacterTip = localFallTransitionCanUseRenderedTop
+                bool hasLocalPlayer = TryGetLocalPlayer(out Transform ownerCylinderPlayer);
+                ownerCylinderCharacterTip = hasLocalPlayer
                     ? GetCameraRenderedPlayerPosition(gameCameraInstance, ownerCylinderPlayer)
                     : characterSideAnchor;
                 // The last argument counts contact from either the normal or the widened probe.
@@ -378,7 +378,7 @@ namespace CameraCull
                     requestedSafeDistance,
                     cameraCylinderStableSafeDistance,
                     wasCollidingLastFrame,
-                    wasColliding || stableContactClear);
+                    requestedBlocked || widenedProbeStillBlocked);
 
                 // A collider hidden along the same direction at the previous
                 // safe distance is a stronger signal than a ring-only sample.
@@ -388,7 +388,7 @@ namespace CameraCull
                     // case a collider now lies within it even though the full requested segment
                     // tested clear.
                     float safetySegment = Mathf.Min(cameraCylinderStableSafeDistance, cameraDistance);
-                    if (!wasColliding && safetySegment > 0.01f &&
+                    if (!requestedBlocked && safetySegment > 0.01f &&
                         IsCameraCylinderDistanceBlocked(eyePosition, characterTip, direction, safetySegment,
                             ownerProbeRadius, camera, out Collider heldCollider))
                     {
@@ -407,8 +407,8 @@ namespace CameraCull
                         requestedSafeDistance = Mathf.Min(requestedSafeDistance, safetySegment + GetCameraCollisionRecoveryStep());
                     // There is no growth at all while the widened probe still touches, or until
                     // 0.2 s after the clear timer started.
-                    if (!wasColliding && (stableContactClear || cameraCylinderClearStartedAt < 0f ||
-                        Time.unscaledTime - cameraCylinderClearStartedAt < 0.2f))
+                    if (!requestedBlocked && (widenedProbeStillBlocked || cameraCylinderClearStartedAt < 0f ||
+                        Time.unscaledTime - cameraCylinderClearStartedAt < CameraCylinderClearDelay))
                         requestedSafeDistance = Mathf.Min(requestedSafeDistance, safetySegment);
                 }
 
@@ -423,7 +423,7 @@ namespace CameraCull
                 Collider recoveryBlocker = null;
                 // Verifies the final distance once more whenever any shortening is in play; if it
                 // is still blocked, the distance is searched again and the segment rebuilt.
-                if ((wasColliding || wasCollidingLastFrame || requestedSafeDistance < cameraDistance - 0.0001f) &&
+                if ((requestedBlocked || wasCollidingLastFrame || requestedSafeDistance < cameraDistance - 0.0001f) &&
                     requestedSafeDistance > 0.01f &&
                     IsCameraCylinderDistanceBlocked(eyePosition, characterTip, direction, requestedSafeDistance,
                         ownerProbeRadius, camera, out recoveryBlocker))
@@ -437,7 +437,7 @@ namespace CameraCull
                     GetCameraCylinderSegment(eyePosition, characterTip, direction, requestedSafeDistance, out safeStart, out _);
                 }
 
-                // wasColliding and blocker are passed by ref and may be changed here, so the code
+                // requestedBlocked and blocker are passed by ref and may be changed here, so the code
                 // below uses this call's values.
                 float selectedSafeDistance = UpdateCollisionDistanceReduction(
                     gameCameraInstance,
@@ -448,11 +448,11 @@ namespace CameraCull
                     requestedSafeDistance,
                     ownerProbeRadius,
                     camera,
-                    ref wasColliding,
+                    ref requestedBlocked,
                     ref blocker);
 
                 GetCameraCylinderSegment(eyePosition, characterTip, direction, selectedSafeDistance, out Vector3 selectedStart, out Vector3 selectedEnd);
-                bool collisionHandled = wasColliding || wasCollidingLastFrame ||
+                bool collisionHandled = requestedBlocked || wasCollidingLastFrame ||
                     selectedSafeDistance < cameraDistance - 0.01f;
                 cameraPosition = collisionHandled
                     ? RetractCameraCollisionOrbit(eyePosition, requestedCameraPosition, selectedSafeDistance)
@@ -462,12 +462,12 @@ namespace CameraCull
                 {
                     // A frame that only carries history at full distance is not recorded as a
                     // collision.
-                    if (wasColliding || selectedSafeDistance < cameraDistance - 0.01f)
+                    if (requestedBlocked || selectedSafeDistance < cameraDistance - 0.01f)
                     {
                         RecordCameraCollision(eyePosition, requestedCameraPosition, cameraPosition);
                     }
 
-                    if (wasColliding && !cameraCylinderCollisionLogActive)
+                    if (requestedBlocked && !cameraCylinderCollisionLogActive)
                     {
                         Plugin.Debug("Custom camera cylinder entered collision; tracking the current camera direction on the character side. Blocker: " + (blocker ? ColliderDescription(blocker) : "unknown"));
                         cameraCylinderCollisionLogActive = true;
@@ -487,7 +487,7 @@ namespace CameraCull
                     // Recovery is complete once nothing blocks, the widened probe is clear and the
                     // distance is back within 0.01 of the request. History is reset only after
                     // this frame's output was already stored.
-                    if (!wasColliding && !stableContactClear &&
+                    if (!requestedBlocked && !widenedProbeStillBlocked &&
                         selectedSafeDistance >= cameraDistance - 0.01f)
                     {
                         cameraCylinderContactHistoryReady = false;
@@ -645,19 +645,16 @@ namespace CameraCull
 
         private Vector3 GetCameraCylinderCharacterTip(object gameCameraInstance, Vector3 eyePosition, Quaternion cameraRotation)
         {
-            Vector3 characterSideAnchor = eyePosition;
-
-            Vector3 helmetOffset = new Vector3(0f, -0.7f, 0f);
             // The tip is 0.7 below the anchor in the camera's own frame, so it tilts with camera
             // pitch; at level pitch it is 0.7 straight down.
-            return characterSideAnchor + cameraRotation * helmetOffset;
+            return eyePosition + cameraRotation * new Vector3(0f, -0.7f, 0f);
         }
 
         private static float GetCameraCollisionRecoveryStep()
         {
             // The 0.05 s cap bounds the step after a hitch: a 0.5 s frame advances only as far as
             // a 0.05 s frame would.
-            float deltaTime = Mathf.Clamp(Time.unscaledDeltaTime, 0f, 0.05f);
+            float deltaTime = Mathf.Clamp(Time.unscaledDeltaTime, 0f, CameraCollisionRecoveryMaxFrameTime);
             return GetCameraCollisionRecoverySpeed() * deltaTime;
         }
 
@@ -795,16 +792,16 @@ namespace CameraCull
             blocker = null;
 
             GetCameraCylinderSegment(eyePosition, characterTip, orbitDirection, maximumDistance,
-                out Vector3 vertical, out Vector3 anchor);
-            Vector3 remaining = anchor - vertical;
+                out Vector3 sweepStart, out Vector3 sweepEnd);
+            Vector3 remaining = sweepEnd - sweepStart;
             float distance = remaining.magnitude;
             // A very short sweep or tiny radius returns false with safeDistance at the maximum;
             // the caller then falls back to its binary search.
             if (distance <= 0.02f || radius <= 0.005f)
                 return false;
 
-            const int queryMask = -1;
-            int hitCount = Physics.SphereCastNonAlloc(vertical, radius, remaining / distance,
+            const int queryMask = Plugin.CameraCollisionMask;
+            int hitCount = Physics.SphereCastNonAlloc(sweepStart, radius, remaining / distance,
                 advancedCameraHits, distance, queryMask, QueryTriggerInteraction.Ignore);
             if (hitCount <= 0)
                 return false;
@@ -826,7 +823,7 @@ namespace CameraCull
 
                 // Skip a starting contact that the sweep is already moving away from.
                 if (hit.distance <= 0.001f &&
-                    IsInitialCameraContactDeparting(collider, vertical,
+                    IsInitialCameraContactDeparting(collider, sweepStart,
                         remaining / distance, distance, radius))
                 {
                     continue;
@@ -846,7 +843,7 @@ namespace CameraCull
                 radius * CameraLensSkin);
             float sweepReachableDistance = Mathf.Clamp(firstHitDistance - centerTravelBeforeBlocker,
                 0f, distance);
-            Vector3 sweepReachableCenter = vertical + (remaining / distance) * sweepReachableDistance;
+            Vector3 sweepReachableCenter = sweepStart + (remaining / distance) * sweepReachableDistance;
 
             float structuralClearance = 0f;
 
@@ -924,7 +921,7 @@ namespace CameraCull
             }
 
             Vector3 direction = segment / segmentMagnitude;
-            const int collisionMask = -1;
+            const int collisionMask = Plugin.CameraCollisionMask;
             int capsuleCount = Physics.OverlapCapsuleNonAlloc(start, end, configuredRadius,
                 cameraCylinderOverlaps, collisionMask, QueryTriggerInteraction.Ignore);
             // If the buffer was filled completely, treat the query as blocking
@@ -970,14 +967,14 @@ namespace CameraCull
             // One overlap query at the start and, for concave meshes, one sphere
             // cast along the segment; ComputePenetration below proves analytic
             // candidates as actual solid overlaps.
-            int initialCount = 0;
+            int sweepHitCount = 0;
             // cameraCollisionOverlap is shared with the other overlap helpers in this file, so its
             // contents stay valid only until one of them runs again.
-            int motionCount = UnityEngine.Physics.OverlapSphereNonAlloc(start, configuredRadius,
+            int startOverlapCount = UnityEngine.Physics.OverlapSphereNonAlloc(start, configuredRadius,
                 cameraCollisionOverlap, collisionMask, QueryTriggerInteraction.Ignore);
             if (hasNonConvexMesh)
             {
-                initialCount = Physics.SphereCastNonAlloc(start, configuredRadius, direction,
+                sweepHitCount = Physics.SphereCastNonAlloc(start, configuredRadius, direction,
                     advancedCameraHits, segmentMagnitude, collisionMask, QueryTriggerInteraction.Ignore);
             }
 
@@ -1001,17 +998,17 @@ namespace CameraCull
 
                 // A candidate already touching the start is skipped when the
                 // sweep is moving away from it.
-                bool candidateInBroadPhase = false;
-                for (int j = 0; j < motionCount; j++)
+                bool candidateOverlapsStart = false;
+                for (int j = 0; j < startOverlapCount; j++)
                 {
                     if (cameraCollisionOverlap[j] == candidate)
                     {
-                        candidateInBroadPhase = true;
+                        candidateOverlapsStart = true;
                         break;
                     }
                 }
 
-                if (candidateInBroadPhase &&
+                if (candidateOverlapsStart &&
                     IsInitialCameraContactDeparting(candidate, start, direction, segmentMagnitude, configuredRadius))
                 {
                     continue;
@@ -1029,12 +1026,12 @@ namespace CameraCull
                     // A concave mesh counts as blocking only when the sphere
                     // cast or the start overlap also reported it.
                     bool meshIntersection = false;
-                    for (int j = 0; !meshIntersection && j < initialCount; j++)
+                    for (int j = 0; !meshIntersection && j < sweepHitCount; j++)
                     {
                         meshIntersection = advancedCameraHits[j].collider == candidate;
                     }
 
-                    for (int j = 0; !meshIntersection && j < motionCount; j++)
+                    for (int j = 0; !meshIntersection && j < startOverlapCount; j++)
                     {
                         meshIntersection = cameraCollisionOverlap[j] == candidate;
                     }

@@ -730,15 +730,15 @@ namespace CameraCull
                 return;
             }
 
-            float halfHeight = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad)
-                               * camera.aspect
-                               * Mathf.Max(camera.nearClipPlane, 0.15f);
+            float nearHalfWidth = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad)
+                                  * camera.aspect
+                                  * Mathf.Max(camera.nearClipPlane, 0.15f);
             float yawAngle = Mathf.Min(Mathf.Abs(freeLookYaw), 90f);
             float yawFraction = Mathf.Sin(yawAngle * Mathf.Deg2Rad);
             // The probe widens with sideways look. At yaw 0 it equals the lens radius, and at 90
-            // it adds the larger of 0.6 and halfHeight. Example: FOV 60, aspect 16/9, near 0.3
+            // it adds the larger of 0.6 and nearHalfWidth. Example: FOV 60, aspect 16/9, near 0.3
             // gives about 0.31, so 0.6 is used, and yaw 30 adds 0.6 * 0.5 = 0.3.
-            float probeRadius = CameraLensRadius + Mathf.Max(0.6f, halfHeight) * yawFraction;
+            float probeRadius = CameraLensRadius + Mathf.Max(0.6f, nearHalfWidth) * yawFraction;
             probeRadius = GetEffectiveCameraProbeRadius(probeRadius);
             if (advancedCeilingActive)
             {

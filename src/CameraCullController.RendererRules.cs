@@ -341,7 +341,7 @@ namespace CameraCull
             }
 
             // All layers; triggers are skipped through QueryTriggerInteraction.
-            int mask = ~0;
+            int mask = Plugin.CameraCollisionMask;
             Vector3 normalizedDirection = direction.normalized;
             if (HasSolidCameraCenterlineHitOneWay(
                     targetCollider,

@@ -503,10 +503,10 @@ namespace CameraCull
                 var distance = originalMagnitude - resolvedMagnitude;
                 var secondaryDistance = secondaryMagnitude -
                     (__2 - __state.OffsetEyePosition).magnitude;
-                var shortestDistance = Mathf.Max(distance, secondaryDistance);
+                var largestPullIn = Mathf.Max(distance, secondaryDistance);
 
                 if (Plugin.Controller != null &&
-                    shortestDistance > 0.05f)
+                    largestPullIn > 0.05f)
                 {
                     Plugin.Controller.RecordCameraCollision(
                         __state.OffsetEyePosition,
@@ -697,7 +697,7 @@ namespace CameraCull
                 // The contact point is backed off 0.08 toward the origin and never past it. For
                 // example, a hit at 2.0 gives a point 1.92 along the normalized direction.
                 __3 = isHit
-                    ? __0 + __1.normalized * Mathf.Max(0f, distance - 0.08f)
+                    ? __0 + __1.normalized * Mathf.Max(0f, distance - CameraCullController.CameraLensSkin)
                     : Vector3.zero;
                 __result = isHit;
                 return false;
@@ -770,7 +770,7 @@ namespace CameraCull
 
                 // Example: a contact at 3.0 reports 2.92, and a contact within 0.08 reports 0.
                 __4 = hasContact
-                    ? Mathf.Max(0f, closestDistance - 0.08f)
+                    ? Mathf.Max(0f, closestDistance - CameraCullController.CameraLensSkin)
                     : __3;
                 __result = hasContact;
                 return false;
@@ -823,7 +823,7 @@ namespace CameraCull
                         out distance);
                 }
                 // A miss returns the full range, as the native method does when nothing is hit.
-                __result = isHit ? Mathf.Max(0f, distance - 0.08f) : __2;
+                __result = isHit ? Mathf.Max(0f, distance - CameraCullController.CameraLensSkin) : __2;
                 return false;
             }
             catch (Exception exception)
@@ -887,7 +887,7 @@ namespace CameraCull
                 : Vector3.forward;
             // All layers are queried and triggers are ignored. Hits beyond the 96-entry buffer are
             // not returned.
-            const int allLayers = -1;
+            const int allLayers = Plugin.CameraCollisionMask;
             // In raycast mode the contact distance is computed with radius 0, even though a sphere
             // radius was resolved above.
             var effectiveRadius = raycast ? 0f : sphereRadius;
@@ -905,7 +905,7 @@ namespace CameraCull
                 // Starting inside a blocking collider counts as contact at 0.08, which the 0.08
                 // back-off used everywhere turns into 0. A nearer cast hit can still replace it
                 // below.
-                distance = 0.08f;
+                distance = CameraCullController.CameraLensSkin;
                 blockingCollider = overlapCollider;
                 blockingPoint = origin;
                 foundContact = true;
@@ -959,7 +959,7 @@ namespace CameraCull
                     effectiveRadius);
                 // Infinite distances are dropped, as are hits whose backed-off distance reaches
                 // the full range.
-                if (float.IsInfinity(hitDistance) || hitDistance - 0.08f >= maxDistance)
+                if (float.IsInfinity(hitDistance) || hitDistance - CameraCullController.CameraLensSkin >= maxDistance)
                 {
                     continue;
                 }
@@ -972,7 +972,7 @@ namespace CameraCull
                     blockingPoint = Plugin.Controller.GetCameraColliderDebugContactPoint(
                         collider,
                         origin + normalizedDirection *
-                            Mathf.Max(0f, hitDistance - 0.08f));
+                            Mathf.Max(0f, hitDistance - CameraCullController.CameraLensSkin));
                     foundContact = true;
                 }
             }
@@ -994,7 +994,7 @@ namespace CameraCull
                     maxDistance,
                     effectiveRadius,
                     foundContact,
-                    foundContact ? Mathf.Max(0f, distance - 0.08f) : maxDistance);
+                    foundContact ? Mathf.Max(0f, distance - CameraCullController.CameraLensSkin) : maxDistance);
             }
 
             return foundContact;
