@@ -224,7 +224,7 @@ internal sealed partial class CameraCullController : MonoBehaviour
 		firstPersonHelmet = (firstPersonHair = (firstPersonBeard = null));
 		foreach (KeyValuePair<Renderer, bool> item in firstPersonPlayerOriginalForceRenderingOff)
 		{
-			if ((bool)item.Key)
+			if (item.Key)
 			{
 				item.Key.forceRenderingOff = item.Value;
 			}
