@@ -678,8 +678,8 @@ namespace CameraCull
                 }
                 bool vegetation = renderer && IsVegetationRenderer(renderer);
                 // Double negative: the condition holds when the renderer still qualifies (alive,
-                // on the camera side, not an excluded house pillar, touching the volume), and then
-                // it stays hidden.
+                // on the camera side, not an excluded house pillar, touching the volume), and then,
+                // with a next set and a ready volume, it stays hidden.
                 if (!(!renderer || (!vegetation && !IsObjectOnCameraSide(bounds)) ||
                     (IsHousePillarRenderer(renderer) && !ShouldCullHousePillars()) ||
                     (vegetation && !IsVegetationRootOnCameraSide(renderer.transform)) ||
@@ -690,8 +690,8 @@ namespace CameraCull
                     if (next != null && mainVolumeReady)
                     {
                         next.Add(renderer);
+                        continue;
                     }
-                    continue;
                 }
 
                 // Grace period. The first miss stamps the time, and the renderer stays hidden
